@@ -1,4 +1,4 @@
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Prism.DryIoc;
 using Prism.Ioc;
 using Prism.Modularity;
@@ -37,11 +37,15 @@ namespace JALRELIX.V2
             LogService.CleanupOldLogs();
             SetupGlobalExceptionHandling();
             InitializeClickTimer();
-            InitializeMutex();
             LoadConfiguration();
+            AppResources.Initialize();
+            InitializeMutex();
+            if (!_ownsMutex)
+            {
+                return;
+            }
             base.OnStartup(e);
             InitializeTrayIcon();
-            AppResources.Initialize();
             DisableWindowsDynamicLighting();
         }
 
@@ -99,9 +103,15 @@ namespace JALRELIX.V2
                 ToolTipText = "JALRELIX",
                 ContextMenu = CreateContextMenu()
             };
+            _notifyIcon.ForceCreate(false);
             _notifyIcon.TrayLeftMouseDown += NotifyIcon_TrayMouseDown;
             _notifyIcon.TrayMouseDoubleClick += NotifyIcon_TrayMouseDoubleClick;
             Exit += OnApplicationExit;
+        }
+
+        private void OnApplicationExit(object sender, ExitEventArgs e)
+        {
+            LogService.Info("应用程序退出");
         }
 
         private SystemSettingConfig LoadSystemConfig()
@@ -327,6 +337,12 @@ namespace JALRELIX.V2
                 }
             }
             return new BitmapImage(new Uri("pack://application:,,,/JALRELIX.V2;component/Images/default_icon.ico"));
+        }
+
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterSingleton<WindowsDynamicLightingService>();
+            containerRegistry.RegisterSingleton<ViewPreloadService>();
         }
 
         protected override Window CreateShell()
