@@ -343,6 +343,11 @@ namespace JALRELIX.V2
         {
             containerRegistry.RegisterSingleton<WindowsDynamicLightingService>();
             containerRegistry.RegisterSingleton<ViewPreloadService>();
+            containerRegistry.RegisterSingleton<FanMonitorService>();
+            containerRegistry.RegisterForNavigation<Views.HardwareMonitorView>();
+            containerRegistry.RegisterForNavigation<Views.FanControlView>();
+            containerRegistry.RegisterForNavigation<Views.SystemDiagnosisView>();
+            containerRegistry.RegisterForNavigation<Views.SystemSettingView>();
         }
 
         protected override Window CreateShell()

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using CommunityToolkit.Mvvm.Input;
 using Prism.Mvvm;
 using JALRELIX.V2.Common;
 using JALRELIX.V2.Config;
@@ -54,14 +55,14 @@ namespace JALRELIX.V2.ViewModels
                     {
                         systemSettingConfig.IsAutoStart = 1;
                         // 使用任务计划程序设置开机启动
-                        var success = JALRELIX.V2.Services.TaskSchedulerAutoStartManager.SetAutoStart(true);
+                        JALRELIX.V2.Services.TaskSchedulerAutoStartManager.SetAutoStart(true);
                         JALRELIX.V2.Services.LogService.Debug("用户启用开机自启动（任务计划程序）");
                     }
                     else
                     {
                         systemSettingConfig.IsAutoStart = 0;
                         // 使用任务计划程序移除开机启动
-                        var success = JALRELIX.V2.Services.TaskSchedulerAutoStartManager.SetAutoStart(false);
+                        JALRELIX.V2.Services.TaskSchedulerAutoStartManager.SetAutoStart(false);
                         JALRELIX.V2.Services.LogService.Debug("用户禁用开机自启动（任务计划程序）");
                     }
                     // 保存设置

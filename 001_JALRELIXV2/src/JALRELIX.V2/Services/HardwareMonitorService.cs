@@ -40,7 +40,8 @@ namespace JALRELIX.V2.Services
                 IsCpuEnabled = true,
                 IsGpuEnabled = true,
                 IsMemoryEnabled = true,
-                IsStorageEnabled = true
+                IsStorageEnabled = true,
+                IsMotherboardEnabled = true
             };
 
             _computer.Open();

@@ -509,6 +509,14 @@ namespace JALRELIX.V2.ViewModels
                 MemoryFreq = $"{_monitorService.MemoryClock:F0} MT/s";
                 MemoryCanUse = $"{_monitorService.MemoryCanUse:F0} G";
                 MemoryTotal = $"{_monitorService.MemoryTotal:F0} G";
+                MemoryInfo = _monitorService.MemoryInfo;
+
+                // 顯卡資訊
+                GpuUsage = _monitorService.GpuUsage;
+                GpuName = _monitorService.GpuName;
+                GpuTemp = $"{_monitorService.GpuTemp:F1}℃";
+                GpuFreq = $"{_monitorService.GpuClock:F0} MHz";
+                GpuPower = $"{_monitorService.GpuPower:F1} W";
 
                 // 低頻更新螢幕資訊 (每5秒)
                 _screenUpdateCounter++;
