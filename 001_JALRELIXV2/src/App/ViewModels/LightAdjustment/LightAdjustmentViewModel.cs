@@ -36,66 +36,6 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
     /// </summary>
     public partial class LightAdjustmentViewModel : BindableBase
     {
-        // ===== 配置与控制器 =====
-
-        /// <summary>当前页面选择数据（持久化保存）</summary>
-        private ConfigurationPageData _currentPageData;
-
-        /// <summary>显卡灯效配置（独立管理，避免与配置文件冲突）</summary>
-        public GraphicsModeConfig _graphicsModeConfig;
-
-        /// <summary>X870E设备配置（支持JSON持久化）</summary>
-        private X870EDeviceConfig _x870EDeviceConfig;
-
-        /// <summary>X870A配置文件（NEW ARCHITECTURE: SignalRGB驱动）</summary>
-        private X870ADeviceConfig _x870ADeviceConfig;
-
-        /// <summary>MA07配置文件（簡化顯示版本）</summary>
-        private MA07DeviceConfig _ma07DeviceConfig;
-
-        /// <summary>标记是否在批量更新显卡EX状态（控制事件链触发）</summary>
-        private bool _isUpdatingGraphicsCheckboxes = false;
-
-        /// <summary>标记是否在恢复显卡选中状态（优化恢复性能）</summary>
-        private bool _isRestoringGraphicsState = false;
-
-        /// <summary>当前灯效控制器（统一调度所有硬件灯效）</summary>
-        private LightingEffectController _lightingController;
-
-        /// <summary>当前配置名称（用于配置保存和加载）</summary>
-        private string _currentConfigurationName = null;
-
-        // ===== 状态依赖属性 =====
-
-        /// <summary>显卡灯效配置文件路径</summary>
-        private readonly string _graphicsModeConfigFilePath;
-
-        /// <summary>当前选中的颜色（用于同步和渲染）</summary>
-        private System.Windows.Media.Color _selectedColor;
-
-        // ===== INotifyPropertyChanged属性 (自动通知UI数据变化) =====
-
-        /// <summary>全部LED特效选项集合（硬件支持的特效列表）</summary>
-        public ObservableCollection<LEDEffectItem> LEDEffects { get; set; }
-
-        /// <summary>显卡特效选项集合（GPU灯效特效列表）</summary>
-        public ObservableCollection<GraphicsLEDEffectItem> GraphicsLEDEffects { get; set; }
-
-        /// <summary>显卡全选状态（UI绑定值）</summary>
-        public bool IsGraphicsSelectAll { get; set; }
-
-        /// <summary>主板全选状态（UI绑定值）</summary>
-        public bool IsMainboardSelectAll { get; set; }
-
-        /// <summary>选中特效速度属性 (无参: 获取当前速度值)</summary>
-        public double SelectedSpeed { get; set; }
-        
-        /// <summary>选中特效亮度属性 (无参: 获取当前亮度值)</summary>
-        public double SelectedBrightness { get; set; }
-
-        /// <summary>选中特效颜色属性 (无参: 获取当前颜色)</summary>
-        public System.Windows.Media.Color SelectedColor { get; set; }
-
         /// <summary>
         /// 使用硬件初始化执行模式设置 - 与键盘操作完全一致
         /// 先设置模式和参数，再依次发送颜色、速度、亮度命令
@@ -590,13 +530,13 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             try
             {
                 LogService.Debug($"加载显卡配置文件: {_graphicsModeConfigFilePath}");
-                _graphicsModeConfig = GraphicsModeConfig.Load(_graphicsModeConfigFilePath);
+                _graphicsModeConfig = Config.LightAdjustment.GraphicsModeConfig.Load(_graphicsModeConfigFilePath);
                 LogService.Debug($"显卡配置加载完成: SelectedMode={_graphicsModeConfig?.SelectedMode ?? "Rainbow"}, IsGraphicsSelectAll={_graphicsModeConfig?.IsGraphicsSelectAll}");
             }
             catch (Exception ex)
             {
                 LogService.Error($"初始化显卡配置失败: {ex.Message}");
-                _graphicsModeConfig = new GraphicsModeConfig();
+                _graphicsModeConfig = new Config.LightAdjustment.GraphicsModeConfig();
             }
 
             if (_graphicsModeConfig.IsGraphicsSelectAll)

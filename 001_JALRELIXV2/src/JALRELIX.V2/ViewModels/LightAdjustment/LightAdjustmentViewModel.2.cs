@@ -16,17 +16,6 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
 {
     public partial class LightAdjustmentViewModel : BindableBase
     {
-        private LightingModeConfig lightingModeConfig = new LightingModeConfig();
-        private LightingEffectController? _lightingController;
-        private bool _isLoadingConfiguration = false; // 标志位，防止加载过程中触发PropertyChanged事件
-        
-        public double SelectedSpeed { get; set; }
-        public double SelectedBrightness { get; set; }
-
-        public LightAdjustmentView View { get; set; }
-
-        public System.Windows.Media.Color SelectedColor { get; set; }
-        
         /// <summary>
         /// 重新启用当前模式 - 用于恢复被关闭的灯光效果
         /// </summary>

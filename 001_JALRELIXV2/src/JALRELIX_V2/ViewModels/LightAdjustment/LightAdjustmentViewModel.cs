@@ -71,7 +71,7 @@ public partial class LightAdjustmentViewModel : BindableBase
     private bool _enableRealtimeControl = false;
 
     // 灯效模式配置
-    private LightingModeConfig lightingModeConfig;
+    private LightingModeConfig lightingModeConfig = new LightingModeConfig();
 
     // 判断是否为X870E主板的标志
     private bool _isX870EMotherboard;
@@ -124,7 +124,7 @@ public partial class LightAdjustmentViewModel : BindableBase
     private MemoryDeviceConfig _memoryDeviceConfig; // 内存设备配置，包含每个设备的颜色设置
     private readonly string _memorySoftMemoryConfigFilePath;
     private MemorySoftMemoryConfig _memorySoftMemoryConfig; // Soft-Memory 软硬件交互配置
-    public GraphicsModeConfig _graphicsModeConfig; // 显卡设备配置，包含每个设备的颜色设置和公共特效参数
+    public Config.LightAdjustment.GraphicsModeConfig _graphicsModeConfig; // 显卡设备配置，包含每个设备的颜色设置和公共特效参数
     private X870EDeviceConfig _x870EDeviceConfig; // X870E设备配置，包含主板上各灯效设备的详细配置
     private X870ADeviceConfig _x870ADeviceConfig; // X870A设备配置，包含主板上各灯效设备的详细配置
     private MA07DeviceConfig _ma07DeviceConfig; // MA07设备配置，包含主板上各灯效设备的详细配置

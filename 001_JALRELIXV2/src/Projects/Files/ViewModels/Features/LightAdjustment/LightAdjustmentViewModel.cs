@@ -13,7 +13,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
 {
     public partial class LightAdjustmentViewModel : BindableBase
     {
-        private async Task InitMemoryOptionsAsync()
+        private async Task InitializeMemoryOptionsAsync()
         {
             LogService.Debug("=== 开始初始化内存选项 ===");
 
@@ -179,7 +179,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                             foreach (var param in batchParamsCopy)
                             {
                                 LogService.Debug($"正在恢复 DeviceId={param.DeviceIndex} ({param.ModeName})");
-                                await _eneLedService.SetDeviceEffectAsync(param);
+                                await _eneLedService.SetEffectBatchAsync(new List<EneLedService.DeviceEffectParam> { param });
                             }
                             LogService.Debug("所有设备的软记忆配置已恢复");
                         });
@@ -196,7 +196,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             // 回到UI线程更新MemoryOptions
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                MemoryOptions = memoryList;
+                MemoryOptions = new System.Collections.ObjectModel.ObservableCollection<MemoryItem>(memoryList);
             });
 
             LogService.Debug($"=== 内存选项初始化完成 ===");
@@ -214,14 +214,6 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             public const string Pulsation = "Pulsation";
             public const string Aurora = "Aurora";
             public const string OffArgb = "OffArgb";
-        }
-
-        public enum LastOperationDeviceType
-        {
-            None,
-            Mainboard,
-            Memory,
-            Graphics
         }
     }
 }
