@@ -1161,6 +1161,28 @@ namespace JALRELIX.V2.Services.LightAdjustment
                 return false;
             }
         }
+
+        // ==================== 显卡灯效 ====================
+        /// <summary>
+        /// 设置显卡灯效：经 GraphicsI2cService 写模式寄存器 0x10（同 TurnOffGraphicsAsync）。
+        /// 调用方只用 "off"（0x07）；显卡只有一个 I2C 控制器，deviceId 只记入日志。
+        /// </summary>
+        public async Task<bool> SetGraphicsLedEffectAsync(int deviceId, string modeName, byte r, byte g, byte b, uint speed)
+        {
+            if (!modeName.Equals("off", StringComparison.OrdinalIgnoreCase))
+            {
+                LogMessage($"SetGraphicsLedEffectAsync: 不支持的模式 {modeName}");
+                return false;
+            }
+
+            return await Task.Run(() =>
+            {
+                using var gpuService = new GraphicsI2cService();
+                bool result = gpuService.Initialize() && gpuService.WriteByte(0x10, 0x07);
+                LogMessage($"SetGraphicsLedEffectAsync: device={deviceId}, mode=off, result={result}");
+                return result;
+            });
+        }
         // ==================== COLORREF 格式辅助 ====================
         /// <summary>
         /// 将 RGB 转换为 COLORREF (0x00BBGGRR 格式)

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using static JALRELIX.V2.Services.LightAdjustment.NativeMethods;
 
 namespace JALRELIX.V2.Services.LightAdjustment;
 
@@ -13,24 +14,6 @@ public class AmdSmbusService : IDisposable
 
     private bool _disposedValue;
     private bool _isInitialized = false;
-
-    #region Native方法声明
-
-    [DllImport("TRIXXMLIB.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "OpenDeviceFile")]
-    private static extern void OpenDeviceFile();
-
-    [DllImport("TRIXXMLIB.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "CloseDeviceFile")]
-    private static extern void CloseDeviceFile();
-
-    [DllImport("TRIXXMLIB.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "SmbusReadByte")]
-    private static extern bool SmbusReadByte(int controllerType, int smbusPort, int slaveAddress,
-        int command, IntPtr buffer, int length);
-
-    [DllImport("TRIXXMLIB.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "SmbusWriteByte")]
-    private static extern bool SmbusWriteByte(int controllerType, int smbusPort, int slaveAddress,
-        int command, IntPtr buffer, int length);
-
-    #endregion
 
     #region 公共方法
 
@@ -167,4 +150,28 @@ public class AmdSmbusService : IDisposable
         Dispose(true);
         GC.SuppressFinalize(this);
     }
+}
+
+/// <summary>
+/// TRIXXMLIB.dll 的 SMBus 导入（AmdSmbusService 与 AmdSmbusLightingService 共用）
+/// </summary>
+internal static class NativeMethods
+{
+    #region Native方法声明
+
+    [DllImport("TRIXXMLIB.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "OpenDeviceFile")]
+    internal static extern void OpenDeviceFile();
+
+    [DllImport("TRIXXMLIB.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "CloseDeviceFile")]
+    internal static extern void CloseDeviceFile();
+
+    [DllImport("TRIXXMLIB.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "SmbusReadByte")]
+    internal static extern bool SmbusReadByte(int controllerType, int smbusPort, int slaveAddress,
+        int command, IntPtr buffer, int length);
+
+    [DllImport("TRIXXMLIB.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "SmbusWriteByte")]
+    internal static extern bool SmbusWriteByte(int controllerType, int smbusPort, int slaveAddress,
+        int command, IntPtr buffer, int length);
+
+    #endregion
 }

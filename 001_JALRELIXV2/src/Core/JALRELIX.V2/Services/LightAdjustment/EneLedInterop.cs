@@ -50,3 +50,33 @@ public class EneLedEffect
     public uint MaxDirection { get; set; }
     public bool CustomColorSupported { get; set; }
 }
+
+// ENE AAC HAL 的 COM 接口（IID 与方法顺序同 ASUS 公开的 AAC HAL 头文件）。
+// 头文件中 SetEffectOptSpeed 属于派生接口 IAacLedDeviceOptSpeed : IAacLedDevice，排在 vtable 的
+// GetCapability、SetEffect、Synchronize 之后。HAL 枚举出的设备对象实现该派生接口，派生接口与
+// IAacLedDevice 共用同一个 vtable，所以这里把它声明为 IAacLedDevice 的第 4 个方法：
+// EneLedService 的 SetEffect、Synchronize、SetEffectOptSpeed 都经同一个 IAacLedDevice 引用调用。
+[ComImport, Guid("F2C8D5B4-3854-4325-8A4F-FD7C5072E3B9"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IAacLedDeviceHal
+{
+    // devices 为 null 时只返回设备数量
+    [PreserveSig]
+    int Enumerate([Out, MarshalAs(UnmanagedType.LPArray)] IntPtr[] devices, ref uint count);
+}
+
+[ComImport, Guid("61711778-AB59-4026-89E8-7A63422C29C2"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IAacLedDevice
+{
+    [PreserveSig]
+    int GetCapability([MarshalAs(UnmanagedType.BStr)] out string capability);
+
+    // colors: 每颗灯一个 COLORREF (0x00BBGGRR)
+    [PreserveSig]
+    int SetEffect(uint effect, [MarshalAs(UnmanagedType.LPArray)] uint[] colors, uint count);
+
+    [PreserveSig]
+    int Synchronize(uint effect, ulong tickCount);
+
+    [PreserveSig]
+    int SetEffectOptSpeed(uint effect, [MarshalAs(UnmanagedType.LPArray)] uint[] colors, uint count, uint speed, uint direction);
+}
