@@ -344,7 +344,9 @@ namespace JALRELIX.V2
             containerRegistry.RegisterSingleton<WindowsDynamicLightingService>();
             containerRegistry.RegisterSingleton<ViewPreloadService>();
             containerRegistry.RegisterSingleton<FanMonitorService>();
+            containerRegistry.RegisterSingleton<Services.LightAdjustment.EneLedService>();
             containerRegistry.RegisterForNavigation<Views.HardwareMonitorView>();
+            containerRegistry.RegisterForNavigation<Views.LightAdjustment.LightAdjustmentView>();
             containerRegistry.RegisterForNavigation<Views.FanControlView>();
             containerRegistry.RegisterForNavigation<Views.SystemDiagnosisView>();
             containerRegistry.RegisterForNavigation<Views.SystemSettingView>();

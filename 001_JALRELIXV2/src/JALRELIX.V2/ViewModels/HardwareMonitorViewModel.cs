@@ -7,6 +7,7 @@ using System.Windows.Input;
 using JALRELIX.V2.Common;
 using JALRELIX.V2.Services;
 using JALRELIX.V2.Views;
+using JALRELIX.V2.Views.LightAdjustment;
 
 namespace JALRELIX.V2.ViewModels
 {

@@ -10,6 +10,10 @@ namespace JALRELIX.V2.Config.LightAdjustment
         [JsonProperty("LightingMode")]
         public int LightingItem { get; set; } = 1;
 
+        // 灯效模式（即 LightingItem，不另存）
+        [JsonIgnore]
+        public int EffectMode => LightingItem;
+
         // 颜色属性
         [JsonProperty("SelectedColorR")]
         public int SelectedColorR { get; set; } = 255;
@@ -110,6 +114,10 @@ namespace JALRELIX.V2.Config.LightAdjustment
 
         [JsonProperty("SingleColorB")]
         public int SingleColorB { get; set; } = 255;
+
+        // 单色模式颜色（由 SingleColorR/G/B 组成，不另存）
+        [JsonIgnore]
+        public (byte R, byte G, byte B) SingleColor => ((byte)SingleColorR, (byte)SingleColorG, (byte)SingleColorB);
 
         [JsonProperty("SingleColorHSVBrightness")]
         public double SingleColorHSVBrightness { get; set; } = 100.0;

@@ -3004,4 +3004,12 @@ public partial class LightAdjustmentView : UserControl
                 break;
         }
     }
+
+    /// <summary>
+    /// 在核心提示区域显示错误信息
+    /// </summary>
+    public void SetCoreHintError(string message)
+    {
+        CoreHintText.Text = message;
+    }
 }

@@ -15,17 +15,8 @@ using Prism.Commands;
 using Prism.Mvvm;
 using JALRELIX.V2.Services.LightAdjustment;
 using JALRELIX.V2.Extension;
-using JALRELIX.V2.Hardware.Mainboard;
-using JALRELIX.V2.Hardware.Memory;
-using JALRELIX.V2.Hardware.Mainboard.X870E;
-using JALRELIX.V2.Hardware.Mainboard.X870A;
-using JALRELIX.V2.Hardware.Mainboard.MA07;
-using JALRELIX.V2.Hardware.Fans;
-using JALRELIX.V2.Hardware.SSD;
-using JALRELIX.V2.Models.LightAdjustment;
 using JALRELIX.V2.Config.LightAdjustment;
 using JALRELIX.V2.Services;
-using TorvaZo.WPF.Models.LightAdjustment;
 
 namespace JALRELIX.V2.ViewModels.LightAdjustment
 {

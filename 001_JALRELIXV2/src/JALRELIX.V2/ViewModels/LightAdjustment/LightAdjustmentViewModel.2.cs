@@ -9,7 +9,6 @@ using JALRELIX.V2.Config.LightAdjustment;
 using JALRELIX.V2.Services;
 using JALRELIX.V2.Services.LightAdjustment;
 using JALRELIX.V2.Services.SystemInitialize;
-using JALRELIX.V2.Utils.EligibilityHelpers;
 using JALRELIX.V2.Views.LightAdjustment;
 
 namespace JALRELIX.V2.ViewModels.LightAdjustment
@@ -279,6 +278,18 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             });
         }
         
+        // 进度通知：记录灯效设置的进度与状态
+        private void OnProgressUpdated(string message, int progress, bool isBusy)
+        {
+            LogService.Debug($"灯效设置进度: {progress}% {message} (处理中: {isBusy})");
+        }
+
+        // 只读取主板灯光是否处于关闭模式，不修改状态属性
+        private void CheckDeviceCloseStatus()
+        {
+            LogService.Debug($"主板灯光关闭状态: {lightingModeConfig.LightingItem == 8}");
+        }
+
         // 加载特定模式的配置 (接收从0开始的UI列表索引)
         private void LoadModeConfiguration(int modeIndex)
         {

@@ -7,9 +7,7 @@ using System.Windows;
 using System.Windows.Media;
 using Prism.Mvvm;
 using JALRELIX.V2.Services;
-using JALRELIX.V2.Models;
 using JALRELIX.V2.Config.LightAdjustment;
-using JALRELIX.V2.Services.Devices.LightAdjustment;
 using JALRELIX.V2.Views.LightAdjustment;
 using CommunityToolkit.Mvvm.Input;
 namespace JALRELIX.V2.ViewModels.LightAdjustment
@@ -411,7 +409,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                     // 三个设备组都选中：应用单色模式到所有设备
                     // 其他设备组实时控制会自动通过OnCustomizeColorChanged事件同步
                     _ = Task.Run(async () => {
-                        ApplyCustomizeToAllDevices();
+                        ApplyGraphicsCustomizeToAllDevices();
                     });
                     _ = Task.Run(async () => {
                         ApplyMemoryCustomizeToAllDevices();
@@ -452,6 +450,22 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             {
                 LogService.Error($"应用单色模式到所有设备失败: {ex.Message}");
             }
+        }
+
+        /// <summary>
+        /// 应用单色模式到所有选中的内存设备（颜色为总设备颜色 _selectedColor）
+        /// </summary>
+        private void ApplyMemoryCustomizeToAllDevices()
+        {
+            _ = ApplyStaticColorToMemory(_selectedColor);
+        }
+
+        /// <summary>
+        /// 应用单色模式到所有选中的显卡设备（颜色为总设备颜色 _selectedColor）
+        /// </summary>
+        private void ApplyGraphicsCustomizeToAllDevices()
+        {
+            _ = ApplyMonochromeToGraphicsDevicesAsync(_selectedColor);
         }
     }
 }

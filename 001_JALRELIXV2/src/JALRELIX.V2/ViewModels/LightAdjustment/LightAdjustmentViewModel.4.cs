@@ -4,13 +4,8 @@ using System.Threading.Tasks;
 using System.Windows.Media;
 using Prism.Mvvm;
 using JALRELIX.V2.Config.LightAdjustment;
-using JALRELIX.V2.Constants;
-using JALRELIX.V2.Core.Hardware;
 using JALRELIX.V2.Services;
-using JALRELIX.V2.Services.DeviceCache;
-using JALRELIX.V2.Services.DeviceEnumeration.Data;
 using JALRELIX.V2.Services.LightAdjustment;
-using JALRELIX.V2.Utilities;
 
 namespace JALRELIX.V2.ViewModels.LightAdjustment
 {

@@ -16,9 +16,7 @@ using Newtonsoft.Json;
 using System.Threading.Tasks;
 
 using JALRELIX.V2.Config.LightAdjustment;
-using JALRELIX.V2.Event;
 using JALRELIX.V2.Extension;
-using JALRELIX.V2.Models.LightAdjustment;
 using JALRELIX.V2.Services;
 using JALRELIX.V2.Services.LightAdjustment;
 using JALRELIX.V2.ViewModels;

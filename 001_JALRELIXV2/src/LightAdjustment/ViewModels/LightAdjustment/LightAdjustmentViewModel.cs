@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using Prism.Mvvm;
-using JALRELIX.V2.Interfaces;
 using JALRELIX.V2.Services;
 using JALRELIX.V2.Services.LightAdjustment;
 

@@ -11,7 +11,6 @@ using JALRELIX.V2.Services.LightAdjustment;
 using System.Linq;
 using System.Windows;
 using System.ComponentModel;
-using JALRELIX.V2.Config.Settings;
 
 namespace JALRELIX.V2.ViewModels.LightAdjustment
 {
