@@ -77,19 +77,6 @@ namespace LibreHardwareMonitor.Hardware
         }
 
         public void Accept(IVisitor visitor) => visitor.VisitHardware(this);
-
-        public void Traverse(IVisitor visitor)
-        {
-            foreach (var sub in SubHardware)
-            {
-                sub.Accept(visitor);
-            }
-
-            foreach (var sensor in Sensors)
-            {
-                visitor.VisitSensor(sensor);
-            }
-        }
     }
 
     // Small file readers; any I/O error gives null.

@@ -47,7 +47,6 @@ namespace LibreHardwareMonitor.Hardware
         IHardware[] SubHardware { get; }
         void Update();
         void Accept(IVisitor visitor);
-        void Traverse(IVisitor visitor);
     }
 
     public interface ISensor

@@ -15,9 +15,6 @@ namespace LibreHardwareMonitor.Hardware
 {
     internal static class LinuxHardware
     {
-        // Prefix for every path (a test may point it at a copy of /sys and /proc).
-        internal static string Root = "";
-
         private const double KiBPerGiB = 1024.0 * 1024.0;
         private static readonly string[] CpuChips = { "coretemp", "k10temp", "zenpower" };
         private static readonly string[] OtherChips = { "amdgpu", "nvme", "drivetemp" };
@@ -26,8 +23,6 @@ namespace LibreHardwareMonitor.Hardware
         {
             ["package-0"] = "CPU Package", ["core"] = "CPU Cores", ["uncore"] = "CPU Graphics", ["dram"] = "CPU Memory"
         };
-
-        private static string P(string path) => Root + path;
 
         public static IHardware Cpu()
         {
@@ -71,7 +66,7 @@ namespace LibreHardwareMonitor.Hardware
 
             foreach (var n in cores)
             {
-                var freq = P($"/sys/devices/system/cpu/cpu{n}/cpufreq/scaling_cur_freq");
+                var freq = $"/sys/devices/system/cpu/cpu{n}/cpufreq/scaling_cur_freq";
                 if (SysFs.Number(freq) != null)
                 {
                     cpu.Add($"CPU Core #{n + 1}", SensorType.Clock, SysFs.Reader(freq, 0.001));
@@ -83,7 +78,7 @@ namespace LibreHardwareMonitor.Hardware
                 }
             }
 
-            foreach (var dir in SysFs.Dirs(P("/sys/class/hwmon"), "hwmon*").Where(d => CpuChips.Contains(ChipName(d))))
+            foreach (var dir in SysFs.Dirs("/sys/class/hwmon", "hwmon*").Where(d => CpuChips.Contains(ChipName(d))))
             {
                 foreach (var i in SysFs.Indexes(dir, "temp", "_input"))
                 {
@@ -94,7 +89,7 @@ namespace LibreHardwareMonitor.Hardware
 
             if (!cpu.Sensors.Any(s => s.SensorType == SensorType.Temperature))
             {
-                var zone = SysFs.Dirs(P("/sys/class/thermal"), "thermal_zone*").FirstOrDefault(z => SysFs.Text(Path.Combine(z, "type")) is string type
+                var zone = SysFs.Dirs("/sys/class/thermal", "thermal_zone*").FirstOrDefault(z => SysFs.Text(Path.Combine(z, "type")) is string type
                     && (type == "x86_pkg_temp" || type.Contains("cpu", StringComparison.OrdinalIgnoreCase)));
                 if (zone != null)
                 {
@@ -103,7 +98,7 @@ namespace LibreHardwareMonitor.Hardware
             }
 
             // Power from RAPL energy counters (usually readable by root only).
-            foreach (var zone in SysFs.Dirs(P("/sys/class/powercap"), "intel-rapl:*"))
+            foreach (var zone in SysFs.Dirs("/sys/class/powercap", "intel-rapl:*"))
             {
                 if (RaplNames.TryGetValue(SysFs.Text(Path.Combine(zone, "name")) ?? "", out var sensorName) && SysFs.Number(Path.Combine(zone, "energy_uj")) != null)
                 {
@@ -140,9 +135,9 @@ namespace LibreHardwareMonitor.Hardware
         // The board, with one SuperIO sub-hardware per hwmon chip that has fans (or is a Super I/O chip).
         public static IHardware Motherboard()
         {
-            var board = new Hardware(SysFs.Text(P("/sys/class/dmi/id/board_name")) ?? "Unknown", HardwareType.Motherboard);
+            var board = new Hardware(SysFs.Text("/sys/class/dmi/id/board_name") ?? "Unknown", HardwareType.Motherboard);
             var subs = new List<IHardware>();
-            foreach (var dir in SysFs.Dirs(P("/sys/class/hwmon"), "hwmon*"))
+            foreach (var dir in SysFs.Dirs("/sys/class/hwmon", "hwmon*"))
             {
                 var chip = ChipName(dir);
                 var fans = SysFs.Indexes(dir, "fan", "_input");
@@ -159,7 +154,8 @@ namespace LibreHardwareMonitor.Hardware
 
                 foreach (var i in SysFs.Indexes(dir, "temp", "_input"))
                 {
-                    AddIfReadable(sub, $"Temperature #{i}", SensorType.Temperature, Path.Combine(dir, $"temp{i}_input"), 0.001);
+                    var label = SysFs.Text(Path.Combine(dir, $"temp{i}_label"));
+                    AddIfReadable(sub, string.IsNullOrEmpty(label) ? $"Temperature #{i}" : label, SensorType.Temperature, Path.Combine(dir, $"temp{i}_input"), 0.001);
                 }
 
                 if (sub.Sensors.Length > 0)
@@ -176,7 +172,7 @@ namespace LibreHardwareMonitor.Hardware
         public static List<IHardware> Gpus()
         {
             var gpus = new List<IHardware>();
-            foreach (var card in SysFs.Dirs(P("/sys/class/drm"), "card*").Where(c => !Path.GetFileName(c).Contains('-')))
+            foreach (var card in SysFs.Dirs("/sys/class/drm", "card*").Where(c => !Path.GetFileName(c).Contains('-')))
             {
                 var device = Path.Combine(card, "device");
                 var hwmon = SysFs.Dirs(Path.Combine(device, "hwmon"), "hwmon*").FirstOrDefault();
@@ -217,7 +213,7 @@ namespace LibreHardwareMonitor.Hardware
         public static List<IHardware> Storage()
         {
             var disks = new List<IHardware>();
-            foreach (var block in SysFs.Dirs(P("/sys/block"), "*"))
+            foreach (var block in SysFs.Dirs("/sys/block", "*"))
             {
                 var id = Path.GetFileName(block);
                 var device = Path.Combine(block, "device");
@@ -227,7 +223,8 @@ namespace LibreHardwareMonitor.Hardware
                 }
 
                 var disk = new Hardware(SysFs.Text(Path.Combine(device, "model")) ?? id, HardwareType.Storage);
-                var hwmon = SysFs.Dirs(device, "hwmon*").Concat(SysFs.Dirs(Path.Combine(device, "hwmon"), "hwmon*")).FirstOrDefault();
+                var hwmon = SysFs.Dirs(device, "hwmon*").Concat(SysFs.Dirs(Path.Combine(device, "hwmon"), "hwmon*"))
+                    .FirstOrDefault(d => SysFs.Indexes(d, "temp", "_input").Count > 0);
                 foreach (var i in hwmon == null ? new List<int>() : SysFs.Indexes(hwmon, "temp", "_input"))
                 {
                     AddIfReadable(disk, i == 1 ? "Temperature" : $"Temperature {i - 1}", SensorType.Temperature, Path.Combine(hwmon, $"temp{i}_input"), 0.001);
@@ -293,7 +290,7 @@ namespace LibreHardwareMonitor.Hardware
         private static void ReadLoads(Dictionary<string, (double Idle, double Total)> previous, Dictionary<string, float> loads)
         {
             loads.Clear();
-            foreach (var line in (SysFs.Text(P("/proc/stat")) ?? "").Split('\n').Where(l => l.StartsWith("cpu")))
+            foreach (var line in (SysFs.Text("/proc/stat") ?? "").Split('\n').Where(l => l.StartsWith("cpu")))
             {
                 // user nice system idle iowait irq softirq steal (guest time is already inside user)
                 var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -318,7 +315,7 @@ namespace LibreHardwareMonitor.Hardware
         private static Dictionary<int, Dictionary<string, string>> CpuInfo()
         {
             var result = new Dictionary<int, Dictionary<string, string>>();
-            foreach (var block in (SysFs.Text(P("/proc/cpuinfo")) ?? "").Split("\n\n"))
+            foreach (var block in (SysFs.Text("/proc/cpuinfo") ?? "").Split("\n\n"))
             {
                 var fields = new Dictionary<string, string>();
                 foreach (var line in block.Split('\n').Where(l => l.Contains(':')))
@@ -341,7 +338,7 @@ namespace LibreHardwareMonitor.Hardware
         private static Dictionary<string, double> MemInfo()
         {
             var result = new Dictionary<string, double>();
-            foreach (var line in (SysFs.Text(P("/proc/meminfo")) ?? "").Split('\n'))
+            foreach (var line in (SysFs.Text("/proc/meminfo") ?? "").Split('\n'))
             {
                 var parts = line.Split(new[] { ':', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length >= 2 && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var kib))

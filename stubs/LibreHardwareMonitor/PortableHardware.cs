@@ -30,6 +30,7 @@ namespace LibreHardwareMonitor.Hardware
             memory.Add("Memory", SensorType.Load, () => info.Index > 0 ? (float)(100.0 * info.MemoryLoadBytes / info.TotalAvailableMemoryBytes) : null);
             memory.Add("Memory Used", SensorType.Data, () => info.Index > 0 ? (float)(info.MemoryLoadBytes / BytesPerGiB) : null);
             memory.Add("Memory Available", SensorType.Data, () => info.Index > 0 ? (float)((info.TotalAvailableMemoryBytes - info.MemoryLoadBytes) / BytesPerGiB) : null);
+            memory.Add("Total Memory", SensorType.Data, () => info.Index > 0 ? (float)(info.TotalAvailableMemoryBytes / BytesPerGiB) : null); // the name HardwareMonitorService looks for
             return memory;
         }
 

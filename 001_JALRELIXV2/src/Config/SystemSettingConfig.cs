@@ -21,6 +21,9 @@ namespace JALRELIX.V2.Config
         // 关闭选项：1 开启，0 关闭
         public int IsClose { get; set; }
 
+        // 温度单位：1 华氏度，0 摄氏度
+        public int IsFahrenheit { get; set; }
+
         /// <summary>
         /// 从JSON文件加载配置
         /// </summary>

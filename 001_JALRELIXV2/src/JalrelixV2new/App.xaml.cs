@@ -99,7 +99,7 @@ namespace JALRELIX.V2
         {
             _notifyIcon = new TaskbarIcon
             {
-                IconSource = GetIconSourceFromResource("JALRELIX.V2.task.ico"),
+                Icon = GetIconSourceFromResource("JALRELIX.V2.task.ico"),
                 ToolTipText = "JALRELIX",
                 ContextMenu = CreateContextMenu()
             };
@@ -155,7 +155,7 @@ namespace JALRELIX.V2
 
         private void NotifyIcon_TrayMouseDown(object sender, RoutedEventArgs e)
         {
-            if (e is MouseButtonEventArgs mouseArgs && mouseArgs.ChangedButton == MouseButton.Left)
+            if (e.RoutedEvent == TaskbarIcon.TrayLeftMouseDownEvent)
             {
                 _clickCount++;
                 if (_clickCount == 1)
@@ -327,16 +327,16 @@ namespace JALRELIX.V2
             }
         }
 
-        private ImageSource GetIconSourceFromResource(string resourcePath)
+        private System.Drawing.Icon GetIconSourceFromResource(string resourcePath)
         {
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourcePath))
             {
                 if (stream != null)
                 {
-                    return BitmapFrame.Create(stream);
+                    return new System.Drawing.Icon(stream);
                 }
             }
-            return new BitmapImage(new Uri("pack://application:,,,/JALRELIX.V2;component/Images/default_icon.ico"));
+            return new System.Drawing.Icon(GetResourceStream(new Uri("pack://application:,,,/JALRELIX.V2;component/Images/default_icon.ico")).Stream);
         }
 
         protected override void RegisterTypes(IContainerRegistry containerRegistry)

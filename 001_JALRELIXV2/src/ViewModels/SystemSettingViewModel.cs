@@ -105,6 +105,8 @@ namespace JALRELIX.V2.ViewModels
                 if (SetProperty(ref _isCelsius, value) && value)
                 {
                     IsFahrenheit = false;
+                    systemSettingConfig.IsFahrenheit = 0;
+                    systemSettingConfig.Save(_systemSettingFilePath);
                 }
             }
         }
@@ -120,6 +122,8 @@ namespace JALRELIX.V2.ViewModels
                 if (SetProperty(ref _isFahrenheit, value) && value)
                 {
                     IsCelsius = false;
+                    systemSettingConfig.IsFahrenheit = 1;
+                    systemSettingConfig.Save(_systemSettingFilePath);
                 }
             }
         }
@@ -222,6 +226,7 @@ namespace JALRELIX.V2.ViewModels
             {
                 IsCloseEnabled = true;
             }
+            IsFahrenheit = systemSettingConfig.IsFahrenheit == 1;
             
             // 获取系统当前的开机启动状态
             var systemAutoStart = JALRELIX.V2.Services.TaskSchedulerAutoStartManager.IsAutoStartEnabled();

@@ -14,6 +14,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using JALRELIX.V2.ViewModels;
 using JALRELIX.V2.Common;
+using JALRELIX.V2.Config;
 using JALRELIX.V2.Services;     
 
 namespace JALRELIX.V2.Views
@@ -65,6 +66,10 @@ namespace JALRELIX.V2.Views
         private Dictionary<string, List<string>> _diskTemps = new Dictionary<string, List<string>>();
         private Dictionary<string, string> _fanSpeeds = new Dictionary<string, string>();
         private string _chipsetTemp = "N/A";
+        // 温度单位（系统设置页保存的选择，每次显示本页时读取）
+        private bool _isFahrenheit;
+        private string TemperatureUnit => _isFahrenheit ? "°F" : "°C";
+        private float? ToTemperatureUnit(float? celsius) => _isFahrenheit ? celsius * 9 / 5 + 32 : celsius;
         private readonly Dictionary<string, FanData> _fanData = new Dictionary<string, FanData>();
         private bool _isInitialized;
         private readonly object _updateLock = new object();
@@ -123,6 +128,7 @@ namespace JALRELIX.V2.Views
         {
             try
             {
+                _isFahrenheit = SystemSettingConfig.Load("systemSetting_config.json").IsFahrenheit == 1;
                 // 如果已经初始化过，直接启动监控
                 if (_isInitialized)
                 {
@@ -834,7 +840,6 @@ namespace JALRELIX.V2.Views
                         Dictionary<string, string> newMemoryMetrics = new Dictionary<string, string>();
                         Dictionary<string, string> newGpuMetrics = new Dictionary<string, string>();
                         Dictionary<string, List<string>> newDiskTemps = new Dictionary<string, List<string>>();
-                        string newChipsetTemp = _chipsetTemp;
 
                 // Reset all fan activity status
                 foreach (var fan in _fanData.Values)
@@ -884,7 +889,7 @@ namespace JALRELIX.V2.Views
                                 {
                                     ProcessCpu(sub);
                                 }
-                                else if (sub.HardwareType == HardwareType.Motherboard)
+                                else if (sub.HardwareType == HardwareType.SuperIO)
                                 {
                                     ProcessChipset(sub);
                                 }
@@ -922,8 +927,6 @@ namespace JALRELIX.V2.Views
                 {
                     _diskTemps[kvp.Key] = kvp.Value;
                 }
-                // chipset temp is single-value, update directly
-                _chipsetTemp = newChipsetTemp;
             }
         }
 
@@ -974,7 +977,7 @@ namespace JALRELIX.V2.Views
                     if (sensor.Name.Contains("PCH") || sensor.Name.Contains("Chipset") || sensor.Name.Contains("System"))
                     {
                         // 含单位
-                        _chipsetTemp = $"{sensor.Value:F1}°C";
+                        _chipsetTemp = $"{ToTemperatureUnit(sensor.Value):F1}{TemperatureUnit}";
                     }
                 }
             }
@@ -1035,7 +1038,7 @@ namespace JALRELIX.V2.Views
                 {
                     if (sensor.Name == "GPU Core")
                     {
-                        _gpuMetrics["Temperature"] = $"{sensor.Value:F1}°C";
+                        _gpuMetrics["Temperature"] = $"{ToTemperatureUnit(sensor.Value):F1}{TemperatureUnit}";
                     }
                 }
                 else if (sensor.SensorType == SensorType.Power)
@@ -1105,7 +1108,7 @@ namespace JALRELIX.V2.Views
                     if (sensor.Value.HasValue && IsMainTemperatureSensor(sensor.Name))
                     {
                         _diskTemps[key].Clear();
-                        _diskTemps[key].Add($"{sensor.Value:F1}°C");
+                        _diskTemps[key].Add($"{ToTemperatureUnit(sensor.Value):F1}{TemperatureUnit}");
                         break; // 只取一个主温度值
                     }
                 }
@@ -1118,7 +1121,7 @@ namespace JALRELIX.V2.Views
                 {
                     if (sensor.SensorType == SensorType.Temperature && sensor.Value.HasValue)
                     {
-                        _diskTemps[key].Add($"{sensor.Value:F1}°C");
+                        _diskTemps[key].Add($"{ToTemperatureUnit(sensor.Value):F1}{TemperatureUnit}");
                         break; // 只取第一个温度值
                     }
                 }
@@ -1263,7 +1266,7 @@ namespace JALRELIX.V2.Views
                     float.TryParse(tempStr, out var temp))
                 {
                     // CPU温度和自定义监控界面保持一致的格式和进度条计算
-                    CpuTemp.Text = $"{temp:F0}";
+                    CpuTemp.Text = $"{ToTemperatureUnit(temp):F0}";
                     CpuTempProgress.Value = Math.Min(263, (temp / 100f) * 263);
                 }
 
@@ -1271,7 +1274,7 @@ namespace JALRELIX.V2.Views
                     float.TryParse(hotspotStr, out var hotspot))
                 {
                     // CPU核心温度（热点温度）和自定义监控界面保持一致
-                    CpuCoreTemp.Text = $"{hotspot:F0}";
+                    CpuCoreTemp.Text = $"{ToTemperatureUnit(hotspot):F0}";
                     CpuCoreTempProgress.Value = Math.Min(263, (hotspot / 100f) * 263);
                 }
                 
@@ -1301,7 +1304,7 @@ namespace JALRELIX.V2.Views
                 float.TryParse(tempStr, out var temp))
             {
                 // CPU温度和自定义监控界面保持一致的格式和进度条计算
-                CpuTemp.Text = $"{temp:F0}";
+                CpuTemp.Text = $"{ToTemperatureUnit(temp):F0}";
                 CpuTempProgress.Value = Math.Min(263, (temp / 100f) * 263);
             }
 
@@ -1309,7 +1312,7 @@ namespace JALRELIX.V2.Views
                 float.TryParse(hotspotStr, out var hotspot))
             {
                 // CPU核心温度（热点温度）和自定义监控界面保持一致
-                CpuCoreTemp.Text = $"{hotspot:F0}";
+                CpuCoreTemp.Text = $"{ToTemperatureUnit(hotspot):F0}";
                 CpuCoreTempProgress.Value = Math.Min(263, (hotspot / 100f) * 263);
             }
             
@@ -1330,7 +1333,7 @@ namespace JALRELIX.V2.Views
                     if (_cpuMetrics.TryGetValue("Temperature", out var cpuTemp))
                     {
                         AddOrUpdateItem(newItems, ref index, "cpu_temp", AppResources.GetString("CpuTemp"), 
-                                      $"{cpuTemp}°C", 23 + index * 56);
+                                      $"{ToTemperatureUnit(float.Parse(cpuTemp)):F1}{TemperatureUnit}", 23 + index * 56);
                     }
                     
                     if (_cpuMetrics.TryGetValue("Power", out var cpuPower))
@@ -1380,7 +1383,7 @@ namespace JALRELIX.V2.Views
                         {
                             var temp = disk.Value.First();
                             // 验证温度值有效性
-                            if (float.TryParse(temp.Replace("°C", ""), out var tempValue) && tempValue > 0)
+                            if (float.TryParse(temp.Replace(TemperatureUnit, ""), out var tempValue) && tempValue > 0)
                             {
                                 AddOrUpdateItem(newItems, ref index, $"disk_{disk.Key}", disk.Key + " " + AppResources.GetString("Temp"),
                                               temp, 23 + index * 56);

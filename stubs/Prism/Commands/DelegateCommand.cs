@@ -32,22 +32,15 @@ namespace Prism.Commands
     public class DelegateCommand : DelegateCommandBase
     {
         private readonly Action _execute;
-        private readonly Func<bool> _canExecute;
 
         public DelegateCommand(Action executeMethod)
-            : this(executeMethod, () => true)
-        {
-        }
-
-        public DelegateCommand(Action executeMethod, Func<bool> canExecuteMethod)
         {
             _execute = executeMethod ?? throw new ArgumentNullException(nameof(executeMethod));
-            _canExecute = canExecuteMethod ?? throw new ArgumentNullException(nameof(canExecuteMethod));
         }
 
         public override bool CanExecute(object parameter)
         {
-            return _canExecute();
+            return true;
         }
 
         public override void Execute(object parameter)

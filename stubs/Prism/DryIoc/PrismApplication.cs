@@ -3,7 +3,6 @@
 using System.Windows;
 using Prism.Ioc;
 using Prism.Modularity;
-using Prism.Regions;
 
 namespace Prism.DryIoc
 {
@@ -19,8 +18,6 @@ namespace Prism.DryIoc
             Container = container;
 
             var moduleCatalog = new ModuleCatalog();
-            container.RegisterInstance<IModuleCatalog>(moduleCatalog);
-            container.RegisterSingleton<IRegionManager, RegionManager>();
             RegisterTypes(container);
             container.FinalizeExtension();
             ConfigureModuleCatalog(moduleCatalog);

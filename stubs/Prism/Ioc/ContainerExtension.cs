@@ -1,9 +1,10 @@
 // Stand-in for Prism's DryIoc container (Prism is not served), written from the callers in this project.
 // Registrations go to Microsoft.Extensions.DependencyInjection; unregistered concrete classes are built
-// with constructor injection, their own dependencies resolved the same way. No WPF types here.
+// with constructor injection, their own dependencies resolved the same way. IRegionManager is one RegionManager.
 using System;
 using System.Collections.Generic;
 using Microsoft.Extensions.DependencyInjection;
+using Prism.Regions;
 
 namespace Prism.Ioc
 {
@@ -23,31 +24,12 @@ namespace Prism.Ioc
             _services.AddSingleton<IContainerProvider>(this);
             _services.AddSingleton<IContainerRegistry>(this);
             _services.AddSingleton<IContainerExtension>(this);
-        }
-
-        public IContainerRegistry Register<TFrom, TTo>() where TTo : TFrom
-        {
-            return Add(ServiceDescriptor.Transient(typeof(TFrom), _ => Create(typeof(TTo))));
-        }
-
-        public IContainerRegistry Register<T>()
-        {
-            return Add(ServiceDescriptor.Transient(typeof(T), _ => Create(typeof(T))));
+            _services.AddSingleton<IRegionManager>(_ => new RegionManager(this));
         }
 
         public IContainerRegistry RegisterSingleton<T>()
         {
             return Add(ServiceDescriptor.Singleton(typeof(T), _ => Create(typeof(T))));
-        }
-
-        public IContainerRegistry RegisterSingleton<TFrom, TTo>() where TTo : TFrom
-        {
-            return Add(ServiceDescriptor.Singleton(typeof(TFrom), _ => Create(typeof(TTo))));
-        }
-
-        public IContainerRegistry RegisterInstance<T>(T instance)
-        {
-            return Add(ServiceDescriptor.Singleton(typeof(T), instance));
         }
 
         public IContainerRegistry RegisterForNavigation<TView>(string name = null)

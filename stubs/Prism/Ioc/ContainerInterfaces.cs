@@ -11,15 +11,7 @@ namespace Prism.Ioc
 
     public interface IContainerRegistry
     {
-        IContainerRegistry Register<TFrom, TTo>() where TTo : TFrom;
-
-        IContainerRegistry Register<T>();
-
         IContainerRegistry RegisterSingleton<T>();
-
-        IContainerRegistry RegisterSingleton<TFrom, TTo>() where TTo : TFrom;
-
-        IContainerRegistry RegisterInstance<T>(T instance);
 
         /// <summary>Makes TView the target of RequestNavigate(region, name); name defaults to typeof(TView).Name.</summary>
         IContainerRegistry RegisterForNavigation<TView>(string name = null);

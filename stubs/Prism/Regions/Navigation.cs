@@ -6,15 +6,6 @@ namespace Prism.Regions
 {
     public class NavigationContext
     {
-        public NavigationContext(string regionName, string target)
-        {
-            RegionName = regionName;
-            Uri = new Uri(target, UriKind.RelativeOrAbsolute);
-        }
-
-        public string RegionName { get; }
-
-        public Uri Uri { get; }
     }
 
     public interface INavigationAware

@@ -49,7 +49,7 @@ namespace Prism.Regions
                 Debug.WriteLine($"RequestNavigate: no region '{regionName}' or no view registered as '{source}'.");
                 return;
             }
-            var context = new NavigationContext(regionName, source);
+            var context = new NavigationContext();
             OnHostThread(region, () =>
             {
                 var confirm = Targets(region.Host.Content).OfType<IConfirmNavigationRequest>().FirstOrDefault();

@@ -1,4 +1,5 @@
 using Prism.Mvvm;
+using Prism.Regions;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -6,12 +7,13 @@ using System.Management;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Threading;
+using JALRELIX.V2.Config;
 using JALRELIX.V2.Services;
 using JALRELIX.V2.Views; // 確保這個命名空間包含 DiskInfo
 
 namespace JALRELIX.V2.ViewModels
 {
-    public class SystemDiagnosisViewModel : BindableBase, IDisposable
+    public class SystemDiagnosisViewModel : BindableBase, IDisposable, INavigationAware
     {
         // Windows API 結構和方法定義
         private struct DEVMODE
@@ -112,6 +114,8 @@ namespace JALRELIX.V2.ViewModels
         private bool _isInitialized;
         private int _screenUpdateCounter;
         private bool _loggedPowerSensors;
+        // 溫度單位（系統設定頁保存的選擇，每次顯示本頁時讀取）
+        private bool _isFahrenheit;
 
         private double _cpuUsage;
         public double CpuUsage
@@ -493,7 +497,7 @@ namespace JALRELIX.V2.ViewModels
                 // 基本系統資訊
                 CpuUsage = _monitorService.CpuUsage;
                 CpuName = _monitorService.CpuName;
-                CpuTemp = $"{_monitorService.CpuTemp:F1}℃";
+                CpuTemp = FormatTemperature(_monitorService.CpuTemp);
 
                 // 直接使用 PDH API 獲取當前 CPU 頻率 (只取百分比部分)
                 double freq = GetCurrentCpuSpeed();
@@ -514,7 +518,7 @@ namespace JALRELIX.V2.ViewModels
                 // 顯卡資訊
                 GpuUsage = _monitorService.GpuUsage;
                 GpuName = _monitorService.GpuName;
-                GpuTemp = $"{_monitorService.GpuTemp:F1}℃";
+                GpuTemp = FormatTemperature(_monitorService.GpuTemp);
                 GpuFreq = $"{_monitorService.GpuClock:F0} MHz";
                 GpuPower = $"{_monitorService.GpuPower:F1} W";
 
@@ -703,6 +707,19 @@ namespace JALRELIX.V2.ViewModels
                 a = temp;
             }
             return a;
+        }
+
+        private string FormatTemperature(float celsius) => _isFahrenheit ? $"{celsius * 9 / 5 + 32:F1}℉" : $"{celsius:F1}℃";
+
+        public bool IsNavigationTarget(NavigationContext navigationContext) => true;
+
+        public void OnNavigatedTo(NavigationContext navigationContext)
+        {
+            _isFahrenheit = SystemSettingConfig.Load("systemSetting_config.json").IsFahrenheit == 1;
+        }
+
+        public void OnNavigatedFrom(NavigationContext navigationContext)
+        {
         }
 
         public void Dispose()
