@@ -147,7 +147,8 @@ public partial class LightAdjustmentView : UserControl
             
             if (DataContext is LightAdjustmentViewModel viewModel)
             {
-                viewModel.PropertyChanged -= ViewModel_PropertyChanged;
+                viewModel.SpeedValueUpdated -= OnSpeedValueUpdated;
+                viewModel.BrightnessValueUpdated -= OnBrightnessValueUpdated;
             }
             
             LogMessage("LightAdjustmentView卸载完成");
