@@ -403,6 +403,12 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                 bool isMainboardGraphicsCombo = IsMainboardSelectAll && IsGraphicsSelectAll && !isAllSelected;
                 bool isMemoryGraphicsCombo = IsMemorySelectAll && IsGraphicsSelectAll && !isAllSelected;
 
+                // 主板设备组选中：应用单色模式到选中的主板分区
+                if (IsMainboardSelectAll)
+                {
+                    _ = Task.Run(() => ApplyStaticColorToMotherboard(color));
+                }
+
                 // 根据选择状态应用到对应的设备
                 if (isAllSelected)
                 {
