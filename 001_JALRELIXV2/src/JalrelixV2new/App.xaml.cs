@@ -139,6 +139,7 @@ namespace JALRELIX.V2
 
         private void LoadLanguageResources(string languageCode)
         {
+            CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentUICulture = new CultureInfo(languageCode);
             string fileName = languageCode switch
             {
                 "zh-CN" => "Chinese.xaml",
