@@ -238,7 +238,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                 // 加载初始配置页面
                 if (settingConfig != null && settingConfig.Configurations?.Count > 0)
                 {
-                    var firstConfig = settingConfig.Configurations.FirstOrDefault();
+                    var firstConfig = settingConfig.Configurations.FirstOrDefault(c => c.IsSelected) ?? settingConfig.Configurations.FirstOrDefault();
                     if (firstConfig != null)
                     {
                         LoadConfigurationPage(firstConfig.Name);
@@ -339,6 +339,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             if (Configurations.Count > 0)
             {
                 var selectedConfig = Configurations.FirstOrDefault(c => c.IsSelected) ?? Configurations[0];
+                SelectedConfiguration = selectedConfig;
                 LoadConfigurationPage(selectedConfig.Name);
             }
             
@@ -366,7 +367,12 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             {
                 if (!string.IsNullOrWhiteSpace(item?.Value))
                 {
-                    item.Name = item.Value.Trim();
+                    // 配置页文件以名称为键：页面数据随新名称保存，正在使用的配置改名后仍在使用
+                    var pageData = _configurationManager.LoadConfiguration(item.Name);
+                    if (item.Name == _currentConfigurationName)
+                        _currentConfigurationName = _currentPageData.ConfigurationName = item.Value.Trim();
+                    item.Name = pageData.ConfigurationName = item.Value.Trim();
+                    _configurationManager.SaveConfiguration(pageData);
                     item.Value = string.Empty;
                     SaveConfig();
                 }
@@ -382,6 +388,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                     {
                         Configurations[0].IsSelected = true;
                         SelectedConfiguration = Configurations[0];
+                        LoadConfigurationPage(Configurations[0].Name);
                     }
                     SaveConfig();
                 }
@@ -393,9 +400,13 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             {
                 if (Configurations.Count < 7)
                 {
+                    // 名称不与已有配置重复（配置页文件以名称为键）
+                    var number = Configurations.Count + 1;
+                    while (Configurations.Any(c => c.Name == $"{(string)Application.Current.FindResource("Profile")}{number}"))
+                        number++;
                     var newConfig = new ConfigurationItem
                     {
-                        Name = $"{(string)Application.Current.FindResource("Profile")}{Configurations.Count + 1}",
+                        Name = $"{(string)Application.Current.FindResource("Profile")}{number}",
                         Value = string.Empty
                     };
                     Configurations.Add(newConfig);
@@ -429,6 +440,8 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                 SaveConfig();
                 DeleteCommand.RaiseCanExecuteChanged();
             };
+            foreach (var c in Configurations)
+                c.PropertyChanged += Item_PropertyChanged;
             
             // 初始化灯光控制器
             _lightingController = new JALRELIX.V2.Services.LightAdjustment.LightingEffectController();
