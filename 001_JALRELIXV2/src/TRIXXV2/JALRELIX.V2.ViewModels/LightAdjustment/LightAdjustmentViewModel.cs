@@ -804,6 +804,8 @@ public partial class LightAdjustmentViewModel : BindableBase
     /// </summary>
     private async Task UpdateEffectUIState(LEDEffectItem effectItem)
     {
+        // 加载配置页时选中其效果：速度和亮度仍以配置页自己的参数为准
+        var loadingPageData = _isLoadingConfiguration ? _currentPageData : null;
         await Task.Run(() =>
         {
             var lightingMode = LEDEffects.IndexOf(effectItem);
@@ -815,6 +817,8 @@ public partial class LightAdjustmentViewModel : BindableBase
             {
                 // 根据选中的效果更新参数默认值
                 LoadModeParametersForEffect(effectItem.EffectKey);
+                if (loadingPageData != null)
+                    LoadModeParamsFromPageData(loadingPageData);
             });
 
             LogService.Debug($"更新效果UI状态: {effectItem.EffectKey}, 索引: {lightingMode}");
