@@ -401,12 +401,13 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                 if (Configurations.Count < 7)
                 {
                     // 名称不与已有配置重复（配置页文件以名称为键）
+                    var profile = (string)Application.Current.FindResource("Profile");
                     var number = Configurations.Count + 1;
-                    while (Configurations.Any(c => c.Name == $"{(string)Application.Current.FindResource("Profile")}{number}"))
+                    while (Configurations.Any(c => c.Name == $"{profile}{number}"))
                         number++;
                     var newConfig = new ConfigurationItem
                     {
-                        Name = $"{(string)Application.Current.FindResource("Profile")}{number}",
+                        Name = $"{profile}{number}",
                         Value = string.Empty
                     };
                     Configurations.Add(newConfig);
