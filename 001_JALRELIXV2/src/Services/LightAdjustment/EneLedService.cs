@@ -112,6 +112,7 @@ namespace JALRELIX.V2.Services.LightAdjustment
         private void DiscoverAndEnumerateDevices()
         {
             _devices.Clear();
+            _halInstances.ForEach(inst => Marshal.FinalReleaseComObject(inst));
             _halInstances.Clear();
 
             // 策略1: 从注册表找已知CLSID
@@ -696,7 +697,7 @@ namespace JALRELIX.V2.Services.LightAdjustment
                 "flash" or "strobing" => "Flashing",
                 "color cycle" => "Spectrum Cycle",
                 "rainbow" => "Rainbow",
-                "breath rainbow" => "Chase Fade",
+                "breath rainbow" => "Breath Rainbow",
                 "comet" => "Chase",
                 "rainbow comet" => "Rainbow Comet",
                 "moving flash" => "Chase Fade",
@@ -928,7 +929,6 @@ namespace JALRELIX.V2.Services.LightAdjustment
                         {
                             dev.Device.SetEffect(1, colors, ledCount);
                             dev.ActiveEffectId = 1;
-                            dev.LastColors = colors;
                             LogMessage($"[Batch] device={dev.Index} -> Off (Static+黑色)");
                         }
                         catch (Exception ex)
@@ -1108,7 +1108,8 @@ namespace JALRELIX.V2.Services.LightAdjustment
                 }
 
                 uint ledCount = dev.Capability?.Layout?.LedCount ?? 1;
-                uint[] colors = CreateColorArrayFromCurrent(dev, ledCount);
+                uint[] baseColors = CreateColorArrayFromCurrent(dev, ledCount);
+                uint[] colors = (uint[])baseColors.Clone();
 
                 if (colors != null && colors.Length > 0)
                 {
@@ -1124,6 +1125,7 @@ namespace JALRELIX.V2.Services.LightAdjustment
                             (byte)(origB * ratio));
                     }
                     SetDeviceEffect(dev, effectId, colors, ledCount);
+                    dev.LastColors = baseColors; // 保留未缩放的颜色，亮度不叠加
                 }
 
                 LogMessage($"UpdateModeBrightnessAsync: device={deviceIndex}, brightness={brightness}");
@@ -1257,7 +1259,6 @@ namespace JALRELIX.V2.Services.LightAdjustment
                 uint[] colors = CreateColorArray(0, 0, 0, ledCount);
                 int hr = dev.Device.SetEffect(1, colors, ledCount);
                 dev.ActiveEffectId = 1;
-                dev.LastColors = colors;
                 LogMessage($"SetDeviceOff: device={dev.Index}, hr=0x{hr:X8} (Static+黑色)");
             }
             catch (Exception ex)
@@ -1327,7 +1328,7 @@ namespace JALRELIX.V2.Services.LightAdjustment
                 3 => "Flashing",
                 4 => "Spectrum Cycle",
                 5 => "Rainbow",
-                6 => "Chase Fade",
+                6 => "Breath Rainbow",
                 7 => "Chase",
                 8 => "Rainbow Comet",
                 9 => "Chase Fade",
