@@ -304,9 +304,9 @@ public partial class LightAdjustmentView : UserControl
                 return;
             }
 
-            if (_currentMemoryDevice == null)
+            if (_currentMemoryDevice == null || _currentMemoryDevice.Index != memoryItem.DeviceId)
             {
-                LogMessage("_currentMemoryDevice为空，尝试重新获取...");
+                LogMessage("_currentMemoryDevice为空或不是该设备，尝试重新获取...");
                 await _eneLedService.RefreshDevicesAsync();
                 var dramDevices = _eneLedService.GetDramDevicesWithNames().ToList();
                 _currentMemoryDevice = dramDevices.FirstOrDefault(d => d.Device.Index == memoryItem.DeviceId).Device;
@@ -1742,6 +1742,7 @@ public partial class LightAdjustmentView : UserControl
             case "彩虹": return "rainbow";
             case "追逐混淆": return "chase fade";
             case "追逐": return "chase";
+            case "随机闪烁": return "random flicker";
         }
         
         if (normalized == "off") return "off";
