@@ -30,6 +30,12 @@ namespace JALRELIX.V2.Views.LightAdjustment
             
             // 添加窗口加载完成后的处理，以确保速度调节器正确初始化
             this.Loaded += GraphicsModeView_Loaded;
+            // 卸载时取消订阅，避免重复加载时重复订阅并释放对视图的引用
+            this.Unloaded += (s, e) => {
+                if (_brightnessBar != null)
+                    DependencyPropertyDescriptor.FromProperty(BrightnessProgressBar.ValueProperty, typeof(BrightnessProgressBar))
+                        .RemoveValueChanged(_brightnessBar, OnBrightnessBarValueChanged);
+            };
         }
         
         private void GraphicsModeView_Loaded(object sender, RoutedEventArgs e)
@@ -220,8 +226,8 @@ namespace JALRELIX.V2.Views.LightAdjustment
              }
         }
 
-        private static Color BrightnessRecordColor ;
-        private static Color CurHighestBrightnessColor ;
+        private Color BrightnessRecordColor ;
+        private Color CurHighestBrightnessColor ;
         /// <summary>
         /// 绘制渲染
         /// </summary>

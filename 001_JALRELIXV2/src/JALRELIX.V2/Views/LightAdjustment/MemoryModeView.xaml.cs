@@ -65,11 +65,11 @@ namespace JALRELIX.V2.Views.LightAdjustment
         /// <summary>
         /// 所选择的最亮的亮颜色
         /// </summary>
-        private static Color CurHighestBrightnessColor;
+        private Color CurHighestBrightnessColor;
         /// <summary>
         /// 亮度的记录
         /// </summary>
-        private static Color BrightnessRecordColor;
+        private Color BrightnessRecordColor;
 
 
 

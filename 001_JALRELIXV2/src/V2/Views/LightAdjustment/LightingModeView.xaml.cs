@@ -27,8 +27,8 @@ namespace JALRELIX.V2.Views.LightAdjustment
         private BrightnessProgressBar _brightnessBar;
         private bool _canExecute;
         private static bool _callbackOperation = false;
-        private static Color CurHighestBrightnessColor;
-        private static Color BrightnessRecordColor;
+        private Color CurHighestBrightnessColor;
+        private Color BrightnessRecordColor;
         private WriteableBitmap bitmap;
         private int radius = 130;
 
@@ -220,12 +220,15 @@ namespace JALRELIX.V2.Views.LightAdjustment
 
             _callbackOperation = true;
             CurrentBrush = hsvBrightness.SolidColorBrush;
+            ColorPreview.Background = CurrentBrush;
             if (txtR != null)
                 txtR.Text = CurrentBrush.Color.R.ToString();
             if (txtG != null)
                 txtG.Text = CurrentBrush.Color.G.ToString();
             if (txtB != null)
                 txtB.Text = CurrentBrush.Color.B.ToString();
+
+            ColorChanged?.Invoke(CurrentBrush.Color);
         }
 
         private static void OnCurrentBrushChangedCallBack(DependencyObject d, DependencyPropertyChangedEventArgs e)
