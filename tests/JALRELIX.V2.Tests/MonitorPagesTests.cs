@@ -66,5 +66,25 @@ namespace JALRELIX.V2.Tests
             Assert.False(info.CanUpdate);
             Assert.False(info.IsLatest);
         }
+
+        [Fact]
+        public void HardwareMonitorDisksStayWholeWhileTheTimerRefreshesThem()
+        {
+            using HardwareMonitorService service = new HardwareMonitorService();
+            SpinWait.SpinUntil(() => service.Disks.Count > 0, TimeSpan.FromSeconds(5));
+            Thread.Sleep(200);
+            int drives = service.Disks.Count;
+            DateTime end = DateTime.Now.AddSeconds(2.5);
+
+            while (DateTime.Now < end)
+            {
+                int shown = 0;
+                foreach (var disk in service.Disks) // as the diagnosis page reads them while the timer runs
+                {
+                    shown++;
+                }
+                Assert.Equal(drives, shown);
+            }
+        }
     }
 }

@@ -31,7 +31,7 @@ namespace JALRELIX.V2.Services
         public float GpuTemp { get; private set; }
         public float GpuPower { get; private set; }
         public float GpuClock { get; private set; }
-        public List<Views.DiskInfo> Disks { get; } = new List<Views.DiskInfo>();
+        public List<Views.DiskInfo> Disks { get; private set; } = new List<Views.DiskInfo>();
 
         public HardwareMonitorService()
         {
@@ -571,7 +571,7 @@ namespace JALRELIX.V2.Services
 
         private void UpdateDiskData()
         {
-            Disks.Clear();
+            var disks = new List<Views.DiskInfo>();
 
             var hardwareDisks = _computer.Hardware.Where(h => h.HardwareType == HardwareType.Storage).ToList();
             var drives = System.IO.DriveInfo.GetDrives().Where(d => d.IsReady).ToList();
@@ -588,7 +588,7 @@ namespace JALRELIX.V2.Services
 
                     System.Console.WriteLine($"Disk percentage: {usagePercentage}");
 
-                    Disks.Add(new Views.DiskInfo
+                    disks.Add(new Views.DiskInfo
                     {
                         Name = drive.Name + " (" + drive.VolumeLabel + ")",
                         Percentage = usagePercentage,
@@ -602,6 +602,8 @@ namespace JALRELIX.V2.Services
                     // Silently handle disk information processing errors
                 }
             }
+
+            Disks = disks;
         }
 
         public void Dispose()
