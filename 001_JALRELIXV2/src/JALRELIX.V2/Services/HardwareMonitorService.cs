@@ -161,6 +161,10 @@ namespace JALRELIX.V2.Services
 
                 // Get physical memory capacity from WMI since LibreHardwareMonitor might report logical memory
                 var physicalMemoryGB = GetPhysicalMemoryTotalGB();
+                if (physicalMemoryGB <= 0)
+                {
+                    physicalMemoryGB = totalMemory.Value.Value;
+                }
 
                 var usedValue = usedMemory.Value.Value;
 
@@ -195,11 +199,13 @@ namespace JALRELIX.V2.Services
             {
                 // First, try to get the configured (actual) memory speed
                 using (var searcher = new ManagementObjectSearcher("SELECT ConfiguredClockSpeed FROM Win32_PhysicalMemory"))
+                using (var results = searcher.Get())
                 {
                     float maxConfiguredSpeed = 0;
 
-                    foreach (ManagementObject obj in searcher.Get())
+                    foreach (ManagementObject obj in results)
                     {
+                        using var release = obj;
                         if (obj["ConfiguredClockSpeed"] != null)
                         {
                             uint clockSpeed = (uint)obj["ConfiguredClockSpeed"];
@@ -212,19 +218,21 @@ namespace JALRELIX.V2.Services
 
                     if (maxConfiguredSpeed > 0)
                     {
-                        // DDR effective frequency is typically 2x the clock speed
-                        MemoryClock = maxConfiguredSpeed * 2;
+                        // Configured speed is already the effective rate (MT/s), as the SMBIOS value above
+                        MemoryClock = maxConfiguredSpeed;
                         return;
                     }
                 }
 
                 // Fallback to nominal speed if configured speed is not available
                 using (var searcher = new ManagementObjectSearcher("SELECT Speed FROM Win32_PhysicalMemory"))
+                using (var results = searcher.Get())
                 {
                     float maxSpeed = 0;
 
-                    foreach (ManagementObject obj in searcher.Get())
+                    foreach (ManagementObject obj in results)
                     {
+                        using var release = obj;
                         if (obj["Speed"] != null)
                         {
                             uint speed = (uint)obj["Speed"];
@@ -284,9 +292,11 @@ namespace JALRELIX.V2.Services
                 ObjectQuery query = new ObjectQuery("SELECT * FROM MSSmBios_RawSMBiosTables");
 
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
+                using (var results = searcher.Get())
                 {
-                    foreach (ManagementBaseObject mbo in searcher.Get())
+                    foreach (ManagementBaseObject mbo in results)
                     {
+                        using var release = mbo;
                         return (byte[])((ManagementObject)mbo)["SMBiosData"];
                     }
                 }
@@ -362,9 +372,11 @@ namespace JALRELIX.V2.Services
                 long totalCapacity = 0;
 
                 using (var searcher = new ManagementObjectSearcher("SELECT Capacity FROM Win32_PhysicalMemory"))
+                using (var results = searcher.Get())
                 {
-                    foreach (ManagementObject obj in searcher.Get())
+                    foreach (ManagementObject obj in results)
                     {
+                        using var release = obj;
                         if (obj["Capacity"] != null)
                         {
                             totalCapacity += Convert.ToInt64(obj["Capacity"]);
@@ -395,9 +407,11 @@ namespace JALRELIX.V2.Services
                 // Get total physical memory from WMI
                 long totalCapacity = 0;
                 using (var searcher = new ManagementObjectSearcher("SELECT Capacity FROM Win32_PhysicalMemory"))
+                using (var results = searcher.Get())
                 {
-                    foreach (ManagementObject obj in searcher.Get())
+                    foreach (ManagementObject obj in results)
                     {
+                        using var release = obj;
                         if (obj["Capacity"] != null)
                         {
                             totalCapacity += Convert.ToInt64(obj["Capacity"]);
@@ -408,9 +422,11 @@ namespace JALRELIX.V2.Services
                 // Get available memory from WMI
                 ulong availableMemory = 0;
                 using (var searcher = new ManagementObjectSearcher("SELECT FreePhysicalMemory FROM Win32_OperatingSystem"))
+                using (var results = searcher.Get())
                 {
-                    foreach (ManagementObject obj in searcher.Get())
+                    foreach (ManagementObject obj in results)
                     {
+                        using var release = obj;
                         if (obj["FreePhysicalMemory"] != null)
                         {
                             availableMemory = Convert.ToUInt64(obj["FreePhysicalMemory"]);
@@ -438,11 +454,13 @@ namespace JALRELIX.V2.Services
                 {
                     // Get the nominal memory speed
                     using (var searcher = new ManagementObjectSearcher("SELECT Speed FROM Win32_PhysicalMemory"))
+                    using (var results = searcher.Get())
                     {
                         float maxSpeed = 0;
 
-                        foreach (ManagementObject obj in searcher.Get())
+                        foreach (ManagementObject obj in results)
                         {
+                            using var release = obj;
                             if (obj["Speed"] != null)
                             {
                                 uint speed = (uint)obj["Speed"];
