@@ -338,10 +338,16 @@ namespace JALRELIX.V2.Services
         {
             if (_isDisposed)
                 return;
+            _isDisposed = true;
 
             try
             {
-                _timer?.Dispose();
+                using (var callbacksDone = new ManualResetEvent(false))
+                {
+                    // 等正在运行的定时回调结束，再关闭 Computer 并清空风扇数据
+                    if (_timer != null && _timer.Dispose(callbacksDone))
+                        callbacksDone.WaitOne();
+                }
                 
                 if (_computer != null)
                 {
@@ -358,10 +364,6 @@ namespace JALRELIX.V2.Services
             }
             catch (Exception)
             {
-            }
-            finally
-            {
-                _isDisposed = true;
             }
         }
 
