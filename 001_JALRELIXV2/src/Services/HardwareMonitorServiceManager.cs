@@ -143,10 +143,10 @@ namespace JALRELIX.V2.Services
                     await Task.Delay(100);
                 }
 
-                // 释放现有服务
+                // 释放现有服务（等待结束后又被取走的服务仍在使用，不释放）
                 lock (_lock)
                 {
-                    if (_monitorService != null)
+                    if (_monitorService != null && _referenceCount == 0)
                     {
                         _monitorService.Dispose();
                         _monitorService = null;
