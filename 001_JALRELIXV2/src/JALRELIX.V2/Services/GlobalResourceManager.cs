@@ -83,7 +83,13 @@ namespace JALRELIX.V2.Services
                     }
                 }
 
-                foreach (var resource in _managedResources)
+                IDisposable[] resources;
+                lock (_lock)
+                {
+                    resources = _managedResources.ToArray();
+                }
+
+                foreach (var resource in resources)
                 {
                     try
                     {
@@ -96,8 +102,11 @@ namespace JALRELIX.V2.Services
 
                 await System.Threading.Tasks.Task.Delay(100);
 
-                _managedResources.Clear();
-                _cleanupActions.Clear();
+                lock (_lock)
+                {
+                    _managedResources.Clear();
+                    _cleanupActions.Clear();
+                }
             }
             catch (Exception)
             {
