@@ -10,16 +10,14 @@ namespace JALRELIX.V2.Services
     public static class LogService
     {
         private static readonly string LogDirectory;
-        private static readonly string LogFileName;
-        private static readonly string LogFilePath;
+        private static string LogFileName => $"JALRELIX_V2_{DateTime.Now:yyyyMMdd}.log";
+        private static string LogFilePath => Path.Combine(LogDirectory, LogFileName);
         private static readonly object LogLock = new object();
 
         static LogService()
         {
             // 使用应用程序根目录下的Logs文件夹
             LogDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
-            LogFileName = $"JALRELIX_V2_{DateTime.Now:yyyyMMdd}.log";
-            LogFilePath = Path.Combine(LogDirectory, LogFileName);
 
             // 确保日志目录存在
             try
