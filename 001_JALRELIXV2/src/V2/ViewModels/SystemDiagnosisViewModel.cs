@@ -40,6 +40,7 @@ namespace JALRELIX.V2.ViewModels
             public int dmBitsPerPel;
             public int dmPelsWidth;
             public int dmPelsHeight;
+            public int dmDisplayFlags;
             public int dmDisplayFrequency;
         }
 
@@ -301,6 +302,17 @@ namespace JALRELIX.V2.ViewModels
                     InitializePdhCounters();
                 });
 
+                // 初始化期間已釋放：不再啟動計時器，並關閉剛開啟的查詢
+                if (_disposed)
+                {
+                    if (_pdhQueryHandle != IntPtr.Zero)
+                    {
+                        PdhCloseQuery(_pdhQueryHandle);
+                        _pdhQueryHandle = IntPtr.Zero;
+                    }
+                    return;
+                }
+
                 // 初始化螢幕資訊（使用 UI 執行緒）
                 UpdateScreenInfo();
 
@@ -344,6 +356,12 @@ namespace JALRELIX.V2.ViewModels
         {
             try
             {
+                // 先關閉上次添加計數器失敗時留下的查詢，再開啟新的
+                if (_pdhQueryHandle != IntPtr.Zero)
+                {
+                    PdhCloseQuery(_pdhQueryHandle);
+                }
+
                 // 開啟查詢
                 uint result = PdhOpenQuery(null, IntPtr.Zero, out _pdhQueryHandle);
                 if (result != 0)
@@ -550,7 +568,8 @@ namespace JALRELIX.V2.ViewModels
                 DISPLAY_DEVICE d = new DISPLAY_DEVICE();
                 d.cb = (uint)Marshal.SizeOf(d);
 
-                if (EnumDisplayDevices(null, 0, ref d, 0))
+                // 先取第一個顯示卡，再以它的名稱取接在上面的顯示器
+                if (EnumDisplayDevices(null, 0, ref d, 0) && EnumDisplayDevices(d.DeviceName, 0, ref d, 0))
                 {
                     if (!string.IsNullOrEmpty(d.DeviceString))
                         return d.DeviceString;
