@@ -59,6 +59,7 @@ namespace JALRELIX.V2.Views
         private IntPtr _pdhPerformanceCounter = IntPtr.Zero;
         private IntPtr _pdhFrequencyCounter = IntPtr.Zero;
         private readonly UpdateVisitor _updateVisitor = new UpdateVisitor();
+        private Task _hardwareUpdateTask;
         private float _baseCpuFrequency = 3.0f;  
         private Dictionary<string, string> _cpuMetrics = new Dictionary<string, string>();
         private Dictionary<string, string> _memoryMetrics = new Dictionary<string, string>();
@@ -270,6 +271,7 @@ namespace JALRELIX.V2.Views
                 }
                 catch (Exception ex)
                 {
+                    CustomMessageBox.ShowNoButton(AppResources.GetString("HardwareMonitorInitFailed"), AppResources.GetString("Error"), MessageBoxImage.Error);
                 }
             });
         }
@@ -447,6 +449,12 @@ namespace JALRELIX.V2.Views
         {
             try
             {
+                // 先关闭上次添加计数器失败时留下的查询，再打开新的
+                if (_pdhQueryHandle != IntPtr.Zero)
+                {
+                    PdhCloseQuery(_pdhQueryHandle);
+                }
+
                 // Open PDH query
                 uint result = PdhOpenQuery(null, IntPtr.Zero, out _pdhQueryHandle);
                 if (result != 0)
@@ -696,31 +704,35 @@ namespace JALRELIX.V2.Views
                 }
 
 
-                // 异步更新硬件数据，但使用锁确保数据一致性
-                Task.Run(() =>
+                // 异步更新硬件数据，但使用锁确保数据一致性；上一次更新未结束时不再并发启动
+                if (_hardwareUpdateTask == null || _hardwareUpdateTask.IsCompleted)
                 {
-                    try
+                    _hardwareUpdateTask = Task.Run(() =>
                     {
-                        if (_computer != null)
+                        try
                         {
-                            // Accept方法可能会阻塞，添加超时
-                            var updateTask = Task.Run(() => _computer.Accept(_updateVisitor));
-                            if (!updateTask.Wait(TimeSpan.FromSeconds(2)))
+                            if (_computer != null)
                             {
-                                // 超时则跳过本次更新
-                                return;
-                            }
+                                // Accept方法可能会阻塞，添加超时
+                                var updateTask = Task.Run(() => _computer.Accept(_updateVisitor));
+                                if (!updateTask.Wait(TimeSpan.FromSeconds(2)))
+                                {
+                                    // 超时则跳过本次更新，并等它结束后才开始下一次
+                                    updateTask.Wait();
+                                    return;
+                                }
                             
-                            lock (_updateLock)
-                            {
-                                ProcessAllHardware();
+                                lock (_updateLock)
+                                {
+                                    ProcessAllHardware();
+                                }
                             }
                         }
-                    }
-                    catch (Exception ex)
-                    {
-                    }
-                });
+                        catch (Exception ex)
+                        {
+                        }
+                    });
+                }
 
                 // 在UI线程中更新显示
                 Dispatcher.BeginInvoke(new Action(UpdateUI), System.Windows.Threading.DispatcherPriority.Render);
@@ -988,6 +1000,7 @@ namespace JALRELIX.V2.Views
             var totalMem = default(float?);
             var usedMem = default(float?);
             var frequency = default(float?);
+            var hasLoad = false;
 
             foreach (var sensor in memory.Sensors)
             {
@@ -996,6 +1009,7 @@ namespace JALRELIX.V2.Views
                 if (sensor.SensorType == SensorType.Load && sensor.Name == "Memory")
                 {
                     _memoryMetrics["Usage"] = $"{sensor.Value:F1}%";
+                    hasLoad = true;
                 }
                 else if (sensor.SensorType == SensorType.Clock && sensor.Name.Contains("Memory"))
                 {
@@ -1014,7 +1028,7 @@ namespace JALRELIX.V2.Views
                 }
             }
 
-            if (!_memoryMetrics.ContainsKey("Usage"))
+            if (!hasLoad)
             {
                 if (totalMem.HasValue && usedMem.HasValue)
                 {
@@ -1099,6 +1113,7 @@ namespace JALRELIX.V2.Views
             {
                 _diskTemps[key] = new List<string>();
             }
+            _diskTemps[key].Clear();
 
             // 查找主温度传感器（通常是总的控制器温度）
             foreach (var sensor in storage.Sensors)
@@ -1237,52 +1252,56 @@ namespace JALRELIX.V2.Views
                 return;
             }
             
-            try
+            // 与后台的 ProcessAllHardware 共用锁，避免读写同一组字典时冲突
+            lock (_updateLock)
             {
+                try
+                {
                 
-                // 直接更新硬件监控界面的UI
-                if (_cpuMetrics.TryGetValue("Usage", out var usageStr) && 
-                    float.TryParse(usageStr.Replace("%", ""), out var usage))
-                {
-                    SetUsageProgress(usage);
-                }
-                
-                if (_cpuMetrics.TryGetValue("Frequency", out var freqStr) && 
-                    float.TryParse(freqStr, out var freq))
-                {
-                    SetFrequency(freq);
-                }
-                else
-                {
-                    // 没有频率数据时显示基础频率
-                    if (FrequencyProgressBar != null)
+                    // 直接更新硬件监控界面的UI
+                    if (_cpuMetrics.TryGetValue("Usage", out var usageStr) && 
+                        float.TryParse(usageStr.Replace("%", ""), out var usage))
                     {
-                        FrequencyProgressBar.Percentage = 0;
-                        FrequencyProgressBar.DisplayText = $"{_baseCpuFrequency:0.00}GHz";
+                        SetUsageProgress(usage);
                     }
-                }
                 
-                if (_cpuMetrics.TryGetValue("Temperature", out var tempStr) && 
-                    float.TryParse(tempStr, out var temp))
-                {
-                    // CPU温度和自定义监控界面保持一致的格式和进度条计算
-                    CpuTemp.Text = $"{ToTemperatureUnit(temp):F0}";
-                    CpuTempProgress.Value = Math.Min(263, (temp / 100f) * 263);
-                }
+                    if (_cpuMetrics.TryGetValue("Frequency", out var freqStr) && 
+                        float.TryParse(freqStr, out var freq))
+                    {
+                        SetFrequency(freq);
+                    }
+                    else
+                    {
+                        // 没有频率数据时显示基础频率
+                        if (FrequencyProgressBar != null)
+                        {
+                            FrequencyProgressBar.Percentage = 0;
+                            FrequencyProgressBar.DisplayText = $"{_baseCpuFrequency:0.00}GHz";
+                        }
+                    }
+                
+                    if (_cpuMetrics.TryGetValue("Temperature", out var tempStr) && 
+                        float.TryParse(tempStr, out var temp))
+                    {
+                        // CPU温度和自定义监控界面保持一致的格式和进度条计算
+                        CpuTemp.Text = $"{ToTemperatureUnit(temp):F0}";
+                        CpuTempProgress.Value = Math.Min(263, (temp / 100f) * 263);
+                    }
 
-                if (_cpuMetrics.TryGetValue("Hotspot", out var hotspotStr) && 
-                    float.TryParse(hotspotStr, out var hotspot))
-                {
-                    // CPU核心温度（热点温度）和自定义监控界面保持一致
-                    CpuCoreTemp.Text = $"{ToTemperatureUnit(hotspot):F0}";
-                    CpuCoreTempProgress.Value = Math.Min(263, (hotspot / 100f) * 263);
-                }
+                    if (_cpuMetrics.TryGetValue("Hotspot", out var hotspotStr) && 
+                        float.TryParse(hotspotStr, out var hotspot))
+                    {
+                        // CPU核心温度（热点温度）和自定义监控界面保持一致
+                        CpuCoreTemp.Text = $"{ToTemperatureUnit(hotspot):F0}";
+                        CpuCoreTempProgress.Value = Math.Min(263, (hotspot / 100f) * 263);
+                    }
                 
-                // Update right panel items
-                UpdateRightPanel();
-            }
-            catch (Exception ex)
-            {
+                    // Update right panel items
+                    UpdateRightPanel();
+                }
+                catch (Exception ex)
+                {
+                }
             }
         }
 
@@ -1324,86 +1343,89 @@ namespace JALRELIX.V2.Views
         {
             Dispatcher.Invoke(() =>
             {
-                try
+                lock (_updateLock)
                 {
-                    var newItems = new ObservableCollection<HardwarePanelItem>();
-                    var index = 0;
+                    try
+                    {
+                        var newItems = new ObservableCollection<HardwarePanelItem>();
+                        var index = 0;
 
-                    // Add CPU metrics
-                    if (_cpuMetrics.TryGetValue("Temperature", out var cpuTemp))
-                    {
-                        AddOrUpdateItem(newItems, ref index, "cpu_temp", AppResources.GetString("CpuTemp"), 
-                                      $"{ToTemperatureUnit(float.Parse(cpuTemp)):F1}{TemperatureUnit}", 23 + index * 56);
-                    }
-                    
-                    if (_cpuMetrics.TryGetValue("Power", out var cpuPower))
-                    {
-                        AddOrUpdateItem(newItems, ref index, "cpu_power", AppResources.GetString("CpuPowerText"), 
-                                      $"{cpuPower}W", 23 + index * 56);
-                    }
-
-                    // Add memory metrics
-                    if (_memoryMetrics.TryGetValue("Usage", out var memUsage))
-                    {
-                        AddOrUpdateItem(newItems, ref index, "mem_usage", AppResources.GetString("MemoryUsageText"), 
-                                      $"{memUsage}", 23 + index * 56);
-                    }
-
-                    // Add chipset temperature
-                    if (!string.IsNullOrWhiteSpace(_chipsetTemp) && _chipsetTemp != "N/A")
-                    {
-                        AddOrUpdateItem(newItems, ref index, "chip_temp", AppResources.GetString("ChipsetTemperatureText"),
-                                      _chipsetTemp, 23 + index * 56);
-                    }
-                    
-
-                    // Add GPU metrics
-                    if (_gpuMetrics.TryGetValue("Temperature", out var gpuTemp))
-                    {
-                        AddOrUpdateItem(newItems, ref index, "gpu_temp", AppResources.GetString("GpuTemperatureText"), 
-                                      gpuTemp, 23 + index * 56);
-                    }
-                    
-                    if (_gpuMetrics.TryGetValue("Power", out var gpuPower))
-                    {
-                        AddOrUpdateItem(newItems, ref index, "gpu_power", AppResources.GetString("GpuPowerText"), 
-                                      gpuPower, 23 + index * 56);
-                    }
-                    
-                    if (_gpuMetrics.TryGetValue("Memory Usage", out var vramUsage))
-                    {
-                        AddOrUpdateItem(newItems, ref index, "vram_usage", AppResources.GetString("VramUsageText"), 
-                                      $"{vramUsage}", 23 + index * 56);
-                    }
-
-                    // Add disk temperatures only (读取并显示温度，不作为传感器要素)
-                    foreach (var disk in _diskTemps)
-                    {
-                        if (disk.Value.Any())
+                        // Add CPU metrics
+                        if (_cpuMetrics.TryGetValue("Temperature", out var cpuTemp))
                         {
-                            var temp = disk.Value.First();
-                            // 验证温度值有效性
-                            if (float.TryParse(temp.Replace(TemperatureUnit, ""), out var tempValue) && tempValue > 0)
+                            AddOrUpdateItem(newItems, ref index, "cpu_temp", AppResources.GetString("CpuTemp"), 
+                                          $"{ToTemperatureUnit(float.Parse(cpuTemp)):F1}{TemperatureUnit}", 23 + index * 56);
+                        }
+                    
+                        if (_cpuMetrics.TryGetValue("Power", out var cpuPower))
+                        {
+                            AddOrUpdateItem(newItems, ref index, "cpu_power", AppResources.GetString("CpuPowerText"), 
+                                          $"{cpuPower}W", 23 + index * 56);
+                        }
+
+                        // Add memory metrics
+                        if (_memoryMetrics.TryGetValue("Usage", out var memUsage))
+                        {
+                            AddOrUpdateItem(newItems, ref index, "mem_usage", AppResources.GetString("MemoryUsageText"), 
+                                          $"{memUsage}", 23 + index * 56);
+                        }
+
+                        // Add chipset temperature
+                        if (!string.IsNullOrWhiteSpace(_chipsetTemp) && _chipsetTemp != "N/A")
+                        {
+                            AddOrUpdateItem(newItems, ref index, "chip_temp", AppResources.GetString("ChipsetTemperatureText"),
+                                          _chipsetTemp, 23 + index * 56);
+                        }
+                    
+
+                        // Add GPU metrics
+                        if (_gpuMetrics.TryGetValue("Temperature", out var gpuTemp))
+                        {
+                            AddOrUpdateItem(newItems, ref index, "gpu_temp", AppResources.GetString("GpuTemperatureText"), 
+                                          gpuTemp, 23 + index * 56);
+                        }
+                    
+                        if (_gpuMetrics.TryGetValue("Power", out var gpuPower))
+                        {
+                            AddOrUpdateItem(newItems, ref index, "gpu_power", AppResources.GetString("GpuPowerText"), 
+                                          gpuPower, 23 + index * 56);
+                        }
+                    
+                        if (_gpuMetrics.TryGetValue("Memory Usage", out var vramUsage))
+                        {
+                            AddOrUpdateItem(newItems, ref index, "vram_usage", AppResources.GetString("VramUsageText"), 
+                                          $"{vramUsage}", 23 + index * 56);
+                        }
+
+                        // Add disk temperatures only (读取并显示温度，不作为传感器要素)
+                        foreach (var disk in _diskTemps)
+                        {
+                            if (disk.Value.Any())
                             {
-                                AddOrUpdateItem(newItems, ref index, $"disk_{disk.Key}", disk.Key + " " + AppResources.GetString("Temp"),
-                                              temp, 23 + index * 56);
+                                var temp = disk.Value.First();
+                                // 验证温度值有效性
+                                if (float.TryParse(temp.Replace(TemperatureUnit, ""), out var tempValue) && tempValue > 0)
+                                {
+                                    AddOrUpdateItem(newItems, ref index, $"disk_{disk.Key}", disk.Key + " " + AppResources.GetString("Temp"),
+                                                  temp, 23 + index * 56);
+                                }
                             }
                         }
-                    }
 
-                    // Add fan speeds
-                    foreach (var fan in _fanData.Values.Where(f => f.IsActive && f.RPM > 0))
+                        // Add fan speeds
+                        foreach (var fan in _fanData.Values.Where(f => f.IsActive && f.RPM > 0))
+                        {
+                            AddOrUpdateItem(newItems, ref index, $"fan_{fan.Id}", fan.DisplayName,
+                                          $"{fan.RPM:F0}RPM", 23 + index * 56);
+                        }
+
+
+                        // Update collection
+                        HardwareItems = newItems;
+                    }
+                    catch (Exception ex)
                     {
-                        AddOrUpdateItem(newItems, ref index, $"fan_{fan.Id}", fan.DisplayName,
-                                      $"{fan.RPM:F0}RPM", 23 + index * 56);
                     }
-
-
-                    // Update collection
-                    HardwareItems = newItems;
-                }
-                catch (Exception ex)
-                {
                 }
             });
         }
