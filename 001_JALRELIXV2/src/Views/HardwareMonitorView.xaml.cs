@@ -705,34 +705,31 @@ namespace JALRELIX.V2.Views
 
 
                 // 异步更新硬件数据，但使用锁确保数据一致性；上一次更新未结束时不再并发启动
-                if (_hardwareUpdateTask == null || _hardwareUpdateTask.IsCompleted)
+                _hardwareUpdateTask = _hardwareUpdateTask?.IsCompleted == false ? _hardwareUpdateTask : Task.Run(() =>
                 {
-                    _hardwareUpdateTask = Task.Run(() =>
+                    try
                     {
-                        try
+                        if (_computer != null)
                         {
-                            if (_computer != null)
+                            // Accept方法可能会阻塞，添加超时
+                            var updateTask = Task.Run(() => _computer.Accept(_updateVisitor));
+                            if (!updateTask.Wait(TimeSpan.FromSeconds(2)))
                             {
-                                // Accept方法可能会阻塞，添加超时
-                                var updateTask = Task.Run(() => _computer.Accept(_updateVisitor));
-                                if (!updateTask.Wait(TimeSpan.FromSeconds(2)))
-                                {
-                                    // 超时则跳过本次更新，并等它结束后才开始下一次
-                                    updateTask.Wait();
-                                    return;
-                                }
+                                // 超时则跳过本次更新，并等它结束后才开始下一次
+                                updateTask.Wait();
+                                return;
+                            }
                             
-                                lock (_updateLock)
-                                {
-                                    ProcessAllHardware();
-                                }
+                            lock (_updateLock)
+                            {
+                                ProcessAllHardware();
                             }
                         }
-                        catch (Exception ex)
-                        {
-                        }
-                    });
-                }
+                    }
+                    catch (Exception ex)
+                    {
+                    }
+                });
 
                 // 在UI线程中更新显示
                 Dispatcher.BeginInvoke(new Action(UpdateUI), System.Windows.Threading.DispatcherPriority.Render);
@@ -1254,54 +1251,52 @@ namespace JALRELIX.V2.Views
             
             // 与后台的 ProcessAllHardware 共用锁，避免读写同一组字典时冲突
             lock (_updateLock)
+            try
             {
-                try
+                
+                // 直接更新硬件监控界面的UI
+                if (_cpuMetrics.TryGetValue("Usage", out var usageStr) && 
+                    float.TryParse(usageStr.Replace("%", ""), out var usage))
                 {
+                    SetUsageProgress(usage);
+                }
                 
-                    // 直接更新硬件监控界面的UI
-                    if (_cpuMetrics.TryGetValue("Usage", out var usageStr) && 
-                        float.TryParse(usageStr.Replace("%", ""), out var usage))
+                if (_cpuMetrics.TryGetValue("Frequency", out var freqStr) && 
+                    float.TryParse(freqStr, out var freq))
+                {
+                    SetFrequency(freq);
+                }
+                else
+                {
+                    // 没有频率数据时显示基础频率
+                    if (FrequencyProgressBar != null)
                     {
-                        SetUsageProgress(usage);
+                        FrequencyProgressBar.Percentage = 0;
+                        FrequencyProgressBar.DisplayText = $"{_baseCpuFrequency:0.00}GHz";
                     }
+                }
                 
-                    if (_cpuMetrics.TryGetValue("Frequency", out var freqStr) && 
-                        float.TryParse(freqStr, out var freq))
-                    {
-                        SetFrequency(freq);
-                    }
-                    else
-                    {
-                        // 没有频率数据时显示基础频率
-                        if (FrequencyProgressBar != null)
-                        {
-                            FrequencyProgressBar.Percentage = 0;
-                            FrequencyProgressBar.DisplayText = $"{_baseCpuFrequency:0.00}GHz";
-                        }
-                    }
-                
-                    if (_cpuMetrics.TryGetValue("Temperature", out var tempStr) && 
-                        float.TryParse(tempStr, out var temp))
-                    {
-                        // CPU温度和自定义监控界面保持一致的格式和进度条计算
-                        CpuTemp.Text = $"{ToTemperatureUnit(temp):F0}";
-                        CpuTempProgress.Value = Math.Min(263, (temp / 100f) * 263);
-                    }
+                if (_cpuMetrics.TryGetValue("Temperature", out var tempStr) && 
+                    float.TryParse(tempStr, out var temp))
+                {
+                    // CPU温度和自定义监控界面保持一致的格式和进度条计算
+                    CpuTemp.Text = $"{ToTemperatureUnit(temp):F0}";
+                    CpuTempProgress.Value = Math.Min(263, (temp / 100f) * 263);
+                }
 
-                    if (_cpuMetrics.TryGetValue("Hotspot", out var hotspotStr) && 
-                        float.TryParse(hotspotStr, out var hotspot))
-                    {
-                        // CPU核心温度（热点温度）和自定义监控界面保持一致
-                        CpuCoreTemp.Text = $"{ToTemperatureUnit(hotspot):F0}";
-                        CpuCoreTempProgress.Value = Math.Min(263, (hotspot / 100f) * 263);
-                    }
-                
-                    // Update right panel items
-                    UpdateRightPanel();
-                }
-                catch (Exception ex)
+                if (_cpuMetrics.TryGetValue("Hotspot", out var hotspotStr) && 
+                    float.TryParse(hotspotStr, out var hotspot))
                 {
+                    // CPU核心温度（热点温度）和自定义监控界面保持一致
+                    CpuCoreTemp.Text = $"{ToTemperatureUnit(hotspot):F0}";
+                    CpuCoreTempProgress.Value = Math.Min(263, (hotspot / 100f) * 263);
                 }
+                
+                // Update right panel items
+                UpdateRightPanel();
+            }
+            catch (Exception ex)
+            {
             }
         }
 
@@ -1344,88 +1339,86 @@ namespace JALRELIX.V2.Views
             Dispatcher.Invoke(() =>
             {
                 lock (_updateLock)
+                try
                 {
-                    try
+                    var newItems = new ObservableCollection<HardwarePanelItem>();
+                    var index = 0;
+
+                    // Add CPU metrics
+                    if (_cpuMetrics.TryGetValue("Temperature", out var cpuTemp))
                     {
-                        var newItems = new ObservableCollection<HardwarePanelItem>();
-                        var index = 0;
-
-                        // Add CPU metrics
-                        if (_cpuMetrics.TryGetValue("Temperature", out var cpuTemp))
-                        {
-                            AddOrUpdateItem(newItems, ref index, "cpu_temp", AppResources.GetString("CpuTemp"), 
-                                          $"{ToTemperatureUnit(float.Parse(cpuTemp)):F1}{TemperatureUnit}", 23 + index * 56);
-                        }
+                        AddOrUpdateItem(newItems, ref index, "cpu_temp", AppResources.GetString("CpuTemp"), 
+                                      $"{ToTemperatureUnit(float.Parse(cpuTemp)):F1}{TemperatureUnit}", 23 + index * 56);
+                    }
                     
-                        if (_cpuMetrics.TryGetValue("Power", out var cpuPower))
-                        {
-                            AddOrUpdateItem(newItems, ref index, "cpu_power", AppResources.GetString("CpuPowerText"), 
-                                          $"{cpuPower}W", 23 + index * 56);
-                        }
+                    if (_cpuMetrics.TryGetValue("Power", out var cpuPower))
+                    {
+                        AddOrUpdateItem(newItems, ref index, "cpu_power", AppResources.GetString("CpuPowerText"), 
+                                      $"{cpuPower}W", 23 + index * 56);
+                    }
 
-                        // Add memory metrics
-                        if (_memoryMetrics.TryGetValue("Usage", out var memUsage))
-                        {
-                            AddOrUpdateItem(newItems, ref index, "mem_usage", AppResources.GetString("MemoryUsageText"), 
-                                          $"{memUsage}", 23 + index * 56);
-                        }
+                    // Add memory metrics
+                    if (_memoryMetrics.TryGetValue("Usage", out var memUsage))
+                    {
+                        AddOrUpdateItem(newItems, ref index, "mem_usage", AppResources.GetString("MemoryUsageText"), 
+                                      $"{memUsage}", 23 + index * 56);
+                    }
 
-                        // Add chipset temperature
-                        if (!string.IsNullOrWhiteSpace(_chipsetTemp) && _chipsetTemp != "N/A")
-                        {
-                            AddOrUpdateItem(newItems, ref index, "chip_temp", AppResources.GetString("ChipsetTemperatureText"),
-                                          _chipsetTemp, 23 + index * 56);
-                        }
+                    // Add chipset temperature
+                    if (!string.IsNullOrWhiteSpace(_chipsetTemp) && _chipsetTemp != "N/A")
+                    {
+                        AddOrUpdateItem(newItems, ref index, "chip_temp", AppResources.GetString("ChipsetTemperatureText"),
+                                      _chipsetTemp, 23 + index * 56);
+                    }
                     
 
-                        // Add GPU metrics
-                        if (_gpuMetrics.TryGetValue("Temperature", out var gpuTemp))
-                        {
-                            AddOrUpdateItem(newItems, ref index, "gpu_temp", AppResources.GetString("GpuTemperatureText"), 
-                                          gpuTemp, 23 + index * 56);
-                        }
+                    // Add GPU metrics
+                    if (_gpuMetrics.TryGetValue("Temperature", out var gpuTemp))
+                    {
+                        AddOrUpdateItem(newItems, ref index, "gpu_temp", AppResources.GetString("GpuTemperatureText"), 
+                                      gpuTemp, 23 + index * 56);
+                    }
                     
-                        if (_gpuMetrics.TryGetValue("Power", out var gpuPower))
-                        {
-                            AddOrUpdateItem(newItems, ref index, "gpu_power", AppResources.GetString("GpuPowerText"), 
-                                          gpuPower, 23 + index * 56);
-                        }
+                    if (_gpuMetrics.TryGetValue("Power", out var gpuPower))
+                    {
+                        AddOrUpdateItem(newItems, ref index, "gpu_power", AppResources.GetString("GpuPowerText"), 
+                                      gpuPower, 23 + index * 56);
+                    }
                     
-                        if (_gpuMetrics.TryGetValue("Memory Usage", out var vramUsage))
-                        {
-                            AddOrUpdateItem(newItems, ref index, "vram_usage", AppResources.GetString("VramUsageText"), 
-                                          $"{vramUsage}", 23 + index * 56);
-                        }
+                    if (_gpuMetrics.TryGetValue("Memory Usage", out var vramUsage))
+                    {
+                        AddOrUpdateItem(newItems, ref index, "vram_usage", AppResources.GetString("VramUsageText"), 
+                                      $"{vramUsage}", 23 + index * 56);
+                    }
 
-                        // Add disk temperatures only (读取并显示温度，不作为传感器要素)
-                        foreach (var disk in _diskTemps)
+                    // Add disk temperatures only (读取并显示温度，不作为传感器要素)
+                    foreach (var disk in _diskTemps)
+                    {
+                        if (disk.Value.Any())
                         {
-                            if (disk.Value.Any())
+                            var temp = disk.Value.First();
+                            // 验证温度值有效性
+                            if (float.TryParse(temp.Replace(TemperatureUnit, ""), out var tempValue) && tempValue > 0)
                             {
-                                var temp = disk.Value.First();
-                                // 验证温度值有效性
-                                if (float.TryParse(temp.Replace(TemperatureUnit, ""), out var tempValue) && tempValue > 0)
-                                {
-                                    AddOrUpdateItem(newItems, ref index, $"disk_{disk.Key}", disk.Key + " " + AppResources.GetString("Temp"),
-                                                  temp, 23 + index * 56);
-                                }
+                                AddOrUpdateItem(newItems, ref index, $"disk_{disk.Key}", disk.Key + " " + AppResources.GetString("Temp"),
+                                              temp, 23 + index * 56);
                             }
                         }
-
-                        // Add fan speeds
-                        foreach (var fan in _fanData.Values.Where(f => f.IsActive && f.RPM > 0))
-                        {
-                            AddOrUpdateItem(newItems, ref index, $"fan_{fan.Id}", fan.DisplayName,
-                                          $"{fan.RPM:F0}RPM", 23 + index * 56);
-                        }
-
-
-                        // Update collection
-                        HardwareItems = newItems;
                     }
-                    catch (Exception ex)
+
+                    // Add fan speeds
+                    foreach (var fan in _fanData.Values.Where(f => f.IsActive && f.RPM > 0))
                     {
+                        AddOrUpdateItem(newItems, ref index, $"fan_{fan.Id}", fan.DisplayName,
+                                      $"{fan.RPM:F0}RPM", 23 + index * 56);
                     }
+
+
+                    // Update collection
+                    HardwareItems = newItems;
+                }
+                catch (Exception ex)
+                {
                 }
             });
         }
