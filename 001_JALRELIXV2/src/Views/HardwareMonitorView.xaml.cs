@@ -59,6 +59,7 @@ namespace JALRELIX.V2.Views
         private IntPtr _pdhPerformanceCounter = IntPtr.Zero;
         private IntPtr _pdhFrequencyCounter = IntPtr.Zero;
         private readonly UpdateVisitor _updateVisitor = new UpdateVisitor();
+        private Task _hardwareUpdateTask;
         private float _baseCpuFrequency = 3.0f;  
         private Dictionary<string, string> _cpuMetrics = new Dictionary<string, string>();
         private Dictionary<string, string> _memoryMetrics = new Dictionary<string, string>();
@@ -270,6 +271,7 @@ namespace JALRELIX.V2.Views
                 }
                 catch (Exception ex)
                 {
+                    CustomMessageBox.ShowNoButton(AppResources.GetString("HardwareMonitorInitFailed"), AppResources.GetString("Error"), MessageBoxImage.Error);
                 }
             });
         }
@@ -447,6 +449,12 @@ namespace JALRELIX.V2.Views
         {
             try
             {
+                // 先关闭上次添加计数器失败时留下的查询，再打开新的
+                if (_pdhQueryHandle != IntPtr.Zero)
+                {
+                    PdhCloseQuery(_pdhQueryHandle);
+                }
+
                 // Open PDH query
                 uint result = PdhOpenQuery(null, IntPtr.Zero, out _pdhQueryHandle);
                 if (result != 0)
@@ -696,8 +704,8 @@ namespace JALRELIX.V2.Views
                 }
 
 
-                // 异步更新硬件数据，但使用锁确保数据一致性
-                Task.Run(() =>
+                // 异步更新硬件数据，但使用锁确保数据一致性；上一次更新未结束时不再并发启动
+                _hardwareUpdateTask = _hardwareUpdateTask?.IsCompleted == false ? _hardwareUpdateTask : Task.Run(() =>
                 {
                     try
                     {
@@ -707,7 +715,8 @@ namespace JALRELIX.V2.Views
                             var updateTask = Task.Run(() => _computer.Accept(_updateVisitor));
                             if (!updateTask.Wait(TimeSpan.FromSeconds(2)))
                             {
-                                // 超时则跳过本次更新
+                                // 超时则跳过本次更新，并等它结束后才开始下一次
+                                updateTask.Wait();
                                 return;
                             }
                             
@@ -988,6 +997,7 @@ namespace JALRELIX.V2.Views
             var totalMem = default(float?);
             var usedMem = default(float?);
             var frequency = default(float?);
+            var hasLoad = false;
 
             foreach (var sensor in memory.Sensors)
             {
@@ -996,6 +1006,7 @@ namespace JALRELIX.V2.Views
                 if (sensor.SensorType == SensorType.Load && sensor.Name == "Memory")
                 {
                     _memoryMetrics["Usage"] = $"{sensor.Value:F1}%";
+                    hasLoad = true;
                 }
                 else if (sensor.SensorType == SensorType.Clock && sensor.Name.Contains("Memory"))
                 {
@@ -1014,7 +1025,7 @@ namespace JALRELIX.V2.Views
                 }
             }
 
-            if (!_memoryMetrics.ContainsKey("Usage"))
+            if (!hasLoad)
             {
                 if (totalMem.HasValue && usedMem.HasValue)
                 {
@@ -1099,6 +1110,7 @@ namespace JALRELIX.V2.Views
             {
                 _diskTemps[key] = new List<string>();
             }
+            _diskTemps[key].Clear();
 
             // 查找主温度传感器（通常是总的控制器温度）
             foreach (var sensor in storage.Sensors)
@@ -1237,6 +1249,8 @@ namespace JALRELIX.V2.Views
                 return;
             }
             
+            // 与后台的 ProcessAllHardware 共用锁，避免读写同一组字典时冲突
+            lock (_updateLock)
             try
             {
                 
@@ -1324,6 +1338,7 @@ namespace JALRELIX.V2.Views
         {
             Dispatcher.Invoke(() =>
             {
+                lock (_updateLock)
                 try
                 {
                     var newItems = new ObservableCollection<HardwarePanelItem>();
