@@ -37,6 +37,8 @@ namespace JALRELIX.V2
             LogService.CleanupOldLogs();
             SetupGlobalExceptionHandling();
             InitializeClickTimer();
+            // 配置文件以相对路径读写：开机自启动等从其他工作目录启动时也读写程序目录中的文件
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             LoadConfiguration();
             AppResources.Initialize();
             InitializeMutex();
