@@ -23,11 +23,13 @@ namespace JALRELIX.V2.Services
             if (string.IsNullOrEmpty(BaseRegistryPath))
                 return false;
 
-            // 尝试从当前用户注册表读取
-            object currentUserValue = ReadRegistryValue(
-                Registry.CurrentUser, 
-                BaseRegistryPath, 
-                ValueName);
+            // 尝试从当前用户注册表读取（SetAmbientLightingEnabled 写入的设备子项）
+            string[] deviceKeys = FindDeviceKeys(Registry.CurrentUser, BaseRegistryPath, SearchKeyword);
+            if (deviceKeys.Length == 0)
+                deviceKeys = FindDeviceKeys(Registry.CurrentUser, BaseRegistryPath, string.Empty);
+            object currentUserValue = deviceKeys
+                .Select(deviceKey => ReadRegistryValue(Registry.CurrentUser, deviceKey, ValueName))
+                .FirstOrDefault(value => value != null);
 
             if (currentUserValue != null)
             {
