@@ -2,6 +2,7 @@ using Prism.Ioc;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Windows;
 
 namespace JALRELIX.V2.Services
 {
@@ -55,11 +56,11 @@ namespace JALRELIX.V2.Services
 
             try
             {
-                await Task.Run(() =>
+                await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     try
                     {
-                        // 使用容器解析视图实例
+                        // 使用容器在界面线程上解析视图实例
                         var view = _containerProvider.Resolve(Type.GetType("JALRELIX.V2.Views." + viewName + ", JALRELIX.V2"));
 
                         lock (_lock)
