@@ -133,6 +133,7 @@ namespace JALRELIX.V2.Services
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -169,7 +170,8 @@ namespace JALRELIX.V2.Services
             try
             {
                 // 方法1: 通过当前进程获取
-                string processPath = Process.GetCurrentProcess().MainModule?.FileName;
+                using Process currentProcess = Process.GetCurrentProcess();
+                string processPath = currentProcess.MainModule?.FileName;
                 if (!string.IsNullOrEmpty(processPath) && File.Exists(processPath))
                 {
                     if (processPath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
@@ -223,7 +225,8 @@ namespace JALRELIX.V2.Services
                 
                 // 应用程序路径信息
                 debugInfo.AppendLine("\n--- 应用程序路径信息 ---");
-                debugInfo.AppendLine($"Process.MainModule路径: {Process.GetCurrentProcess().MainModule?.FileName ?? "null"}");
+                using (Process currentProcess = Process.GetCurrentProcess())
+                    debugInfo.AppendLine($"Process.MainModule路径: {currentProcess.MainModule?.FileName ?? "null"}");
                 debugInfo.AppendLine($"Environment.ProcessPath: {Environment.ProcessPath ?? "null"}");
                 debugInfo.AppendLine($"EntryAssembly路径: {Assembly.GetEntryAssembly()?.Location ?? "null"}");
                 debugInfo.AppendLine($"最终使用的应用程序路径: {GetApplicationPath()}");
