@@ -191,7 +191,11 @@ namespace JALRELIX.V2.ViewModels
         public bool IsFwButtonEnabled
         {
             get => _isFwButtonEnabled;
-            set => SetProperty(ref _isFwButtonEnabled, value);
+            set
+            {
+                if (SetProperty(ref _isFwButtonEnabled, value))
+                    ((RelayCommand)FwUpdateCommand).NotifyCanExecuteChanged();
+            }
         }
         #endregion
 
