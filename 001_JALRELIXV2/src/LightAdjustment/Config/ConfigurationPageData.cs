@@ -57,7 +57,7 @@ namespace JALRELIX.V2.Config.LightAdjustment
                 if (File.Exists(filePath))
                 {
                     string jsonContent = File.ReadAllText(filePath);
-                    return JsonConvert.DeserializeObject<ConfigurationPageData>(jsonContent);
+                    return JsonConvert.DeserializeObject<ConfigurationPageData>(jsonContent) ?? new ConfigurationPageData();
                 }
             }
             catch (Exception)

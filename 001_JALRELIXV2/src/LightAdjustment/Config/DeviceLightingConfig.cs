@@ -90,6 +90,7 @@ namespace JALRELIX.V2.Config.LightAdjustment
             }
             catch (Exception)
             {
+                throw;
             }
         }
     }

@@ -19,7 +19,7 @@ namespace JALRELIX.V2.Config.LightAdjustment
                 if (File.Exists(filePath))
                 {
                     string jsonContent = File.ReadAllText(filePath);
-                    return JsonConvert.DeserializeObject<LightingItemConfig>(jsonContent);
+                    return JsonConvert.DeserializeObject<LightingItemConfig>(jsonContent) ?? new LightingItemConfig();
                 }
             }
             catch (Exception)
@@ -40,6 +40,7 @@ namespace JALRELIX.V2.Config.LightAdjustment
             }
             catch (Exception)
             {
+                throw;
             }
         }
     }

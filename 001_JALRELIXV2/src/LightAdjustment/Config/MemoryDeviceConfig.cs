@@ -61,6 +61,7 @@ namespace JALRELIX.V2.Config.LightAdjustment
             }
             catch (Exception)
             {
+                throw;
             }
         }
     }

@@ -39,7 +39,7 @@ namespace JALRELIX.V2.Config.LightAdjustment
                 if (File.Exists(filePath))
                 {
                     string jsonContent = File.ReadAllText(filePath);
-                    return JsonConvert.DeserializeObject<MemorySoftMemoryConfig>(jsonContent);
+                    return JsonConvert.DeserializeObject<MemorySoftMemoryConfig>(jsonContent) ?? new MemorySoftMemoryConfig();
                 }
             }
             catch (Exception)
@@ -73,6 +73,7 @@ namespace JALRELIX.V2.Config.LightAdjustment
             }
             catch (Exception)
             {
+                throw;
             }
         }
 

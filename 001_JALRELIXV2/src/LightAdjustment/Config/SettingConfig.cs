@@ -23,7 +23,7 @@ namespace JALRELIX.V2.Config.LightAdjustment
                 if (File.Exists(filePath))
                 {
                     string jsonContent = File.ReadAllText(filePath);
-                    return JsonConvert.DeserializeObject<SettingConfig>(jsonContent);
+                    return JsonConvert.DeserializeObject<SettingConfig>(jsonContent) ?? new SettingConfig();
                 }
             }
             catch (Exception)
