@@ -12,7 +12,7 @@ public class SvgMarginConverter : IValueConverter
 	{
 		if (value is double width)
 		{
-			var parameters = (parameter as string)?.Split(',').Select(double.Parse).ToArray();
+			var parameters = (parameter as string)?.Split(',').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
 			if (parameters is not null)
 			{
 				var left = parameters[0];
