@@ -723,7 +723,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                 // 清除GraphicsLEDEffects中其他选择
                 foreach (var effect in GraphicsLEDEffects)
                 {
-                    if (effect != selectedEffect)
+                    if (effect.EffectKey != selectedEffect.EffectKey)
                         effect.IsSelected = false;
                 }
 
@@ -766,9 +766,11 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             try
             {
                 using (var searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE PNPClass = 'Display'"))
+                using (var devices = searcher.Get())
                 {
-                    foreach (System.Management.ManagementObject device in searcher.Get())
+                    foreach (System.Management.ManagementObject device in devices)
                     {
+                        using var deviceObject = device;
                         var deviceId = device["DeviceID"]?.ToString() ?? "";
 
                         // 只检查 PCI VID: VEN_1002&DEV_7550
