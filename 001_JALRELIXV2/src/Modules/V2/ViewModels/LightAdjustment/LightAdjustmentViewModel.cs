@@ -109,7 +109,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                         await _lightingController.EnableMusicModeAsync(false).ConfigureAwait(false);          
                         
                         // 设置ShootingStar速度
-                        uint shootingStarSpeedPercent = (uint)ConvertSpeedLevelToPercentage(SelectedSpeed, 6);
+                        uint shootingStarSpeedPercent = (uint)ConvertSpeedLevelToPercentage(SelectedSpeed, 5);
                         await _lightingController.SetShootingStarSpeedAsync((byte)shootingStarSpeedPercent).ConfigureAwait(false);
                         millisecondsDelay = 10;
                         await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
@@ -124,14 +124,14 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                         // 退出SO
                         await _lightingController.EnableMusicModeAsync(false).ConfigureAwait(false);          
                         // 设置当前选择色为Pulsation颜色
-                        var pulsationColor = GetCurrentModeColor(7);
+                        var pulsationColor = GetCurrentModeColor(6);
                         LogService.Debug($"HandleEffectSelection: Pulsation模式设置颜色 - RGB({pulsationColor.R},{pulsationColor.G},{pulsationColor.B})");
-                        await _lightingController.UpdateColorForEffectModeAsync(pulsationColor.R, pulsationColor.G, pulsationColor.B, 7).ConfigureAwait(false);
+                        await _lightingController.UpdateColorForEffectModeAsync(pulsationColor.R, pulsationColor.G, pulsationColor.B, 6).ConfigureAwait(false);
                         
                         millisecondsDelay = 10;
                         await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
                         // 设置Pulsation速度
-                        uint pulsationSpeedPercent = (uint)ConvertSpeedLevelToPercentage(SelectedSpeed, 7);
+                        uint pulsationSpeedPercent = (uint)ConvertSpeedLevelToPercentage(SelectedSpeed, 6);
                         await _lightingController.SetPulsationSpeedAsync((byte)pulsationSpeedPercent).ConfigureAwait(false);
                         millisecondsDelay = 10;
                         await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
