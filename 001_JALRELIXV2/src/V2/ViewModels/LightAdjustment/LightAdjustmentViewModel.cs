@@ -451,11 +451,17 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             return result;
         }
 
+        /// <summary>
+        /// 串行化后台硬件设置（亮度、速度、颜色），保证按顺序下发
+        /// </summary>
+        private readonly System.Threading.SemaphoreSlim _hardwareSettingLock = new System.Threading.SemaphoreSlim(1, 1);
+
         private async System.Threading.Tasks.Task SetHardwareBrightness()
         {
             // 异步执行硬件控制，避免阻塞UI线程，使用 Task.Run 让主线程可以继续处理UI事件（包括开关）
             _ = System.Threading.Tasks.Task.Run(async () =>
             {
+                await _hardwareSettingLock.WaitAsync().ConfigureAwait(false);
                 try
                 {
                     // 转换亮度而不是直接传递
@@ -470,8 +476,8 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
 
                     LogService.Debug($"==== SetHardwareBrightness 亮度设置调用完成 ====");
 
-                    // 保存到当前模式配置
-                    SaveCurrentModeBrightness();
+                    // 保存到当前模式配置（在UI线程保存，避免与UI线程的保存并发）
+                    await System.Windows.Application.Current.Dispatcher.InvokeAsync(SaveCurrentModeBrightness);
 
                     // 重新启用当前特效（灯光切换会被禁用）
                     await ReEnableCurrentModeAsync();
@@ -496,6 +502,10 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                             LogService.Error($"显示错误对话框失败: {dialogEx.Message}");
                         }
                     });
+                }
+                finally
+                {
+                    _hardwareSettingLock.Release();
                 }
             });
         }
@@ -664,6 +674,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             // 异步执行硬件控制，避免阻塞UI线程，使用 Task.Run 让主线程可以继续处理UI事件
             _ = System.Threading.Tasks.Task.Run(async () =>
             {
+                await _hardwareSettingLock.WaitAsync().ConfigureAwait(false);
                 try
                 {
                     switch (lightingModeConfig.LightingItem)
@@ -816,8 +827,8 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                             }
                     }
 
-                    // 保存到当前模式配置
-                    SaveCurrentModeSpeed();
+                    // 保存到当前模式配置（在UI线程保存，避免与UI线程的保存并发）
+                    await System.Windows.Application.Current.Dispatcher.InvokeAsync(SaveCurrentModeSpeed);
 
                     // 重新启用当前特效（速度设置会被禁用）
                     await ReEnableCurrentModeAsync();
@@ -826,6 +837,10 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                 catch (Exception ex)
                 {
                     LogService.Error($"速度设置失败: {ex.Message}");
+                }
+                finally
+                {
+                    _hardwareSettingLock.Release();
                 }
             });
         }

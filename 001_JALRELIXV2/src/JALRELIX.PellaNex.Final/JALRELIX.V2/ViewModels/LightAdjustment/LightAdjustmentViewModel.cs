@@ -27,6 +27,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
         {
             _ = Task.Run(async () =>
             {
+                await _hardwareSettingLock.WaitAsync().ConfigureAwait(false);
                 try
                 {
                     // 获取SelectedColor的当前值（与HSV色盘同步）
@@ -58,6 +59,10 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                 catch (Exception ex)
                 {
                     LogService.Error("颜色更新失败: " + ex.Message);
+                }
+                finally
+                {
+                    _hardwareSettingLock.Release();
                 }
             });
         }
