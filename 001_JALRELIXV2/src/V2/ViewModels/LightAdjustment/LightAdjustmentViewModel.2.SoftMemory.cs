@@ -82,7 +82,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                 {
                     // 尝试从设备信息中匹配
                     var device = _eneDevices.FirstOrDefault(d => 
-                        d.DimmId == 0);
+                        d.DimmId == memoryList.IndexOf(memory));
                         
                     if (device != null)
                     {
@@ -259,7 +259,15 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                                     var ledEffect = new LEDEffectItem
                                     {
                                         Key = effect.Key,
-                                        DisplayName = effect.DisplayName
+                                        DisplayName = effect.DisplayName,
+                                        IsSelected = true,
+                                        ModeParameters = new Dictionary<string, object>
+                                        {
+                                            { ConfigFactoryConstants.Brightness, (int)config.Brightness },
+                                            { ConfigFactoryConstants.Speed, (int)config.Speed },
+                                            { ConfigFactoryConstants.Direction, (int)config.Direction },
+                                            { ConfigFactoryConstants.Dual, config.TriggerTime }
+                                        }
                                     };
                                     LogService.Debug($"添加LED效果到内存设备: {effect.Key}");
                                     
