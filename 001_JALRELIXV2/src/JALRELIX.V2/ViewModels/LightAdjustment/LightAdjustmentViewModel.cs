@@ -365,9 +365,10 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             // 确认
             ConfirmCommand = new DelegateCommand<ConfigurationItem>(item =>
             {
-                if (!string.IsNullOrWhiteSpace(item?.Value))
+                if (!string.IsNullOrWhiteSpace(item?.Value)
+                    && !Configurations.Any(c => c != item && c.Name == item.Value.Trim()))
                 {
-                    // 配置页文件以名称为键：页面数据随新名称保存，正在使用的配置改名后仍在使用
+                    // 配置页文件以名称为键（新名称不与其他配置重复）：页面数据随新名称保存，正在使用的配置改名后仍在使用
                     var pageData = _configurationManager.LoadConfiguration(item.Name);
                     if (item.Name == _currentConfigurationName)
                         _currentConfigurationName = _currentPageData.ConfigurationName = item.Value.Trim();
@@ -623,9 +624,9 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                         LogService.Debug($"InitializeSelectedColorFromConfig: Aurora模式 - RGB({r},{g},{b})");
                         break;
                     default:
-                        r = lightingModeConfig.SelectedColorR > 0 ? lightingModeConfig.SelectedColorR : 255;
-                        g = lightingModeConfig.SelectedColorG > 0 ? lightingModeConfig.SelectedColorG : 255;
-                        b = lightingModeConfig.SelectedColorB > 0 ? lightingModeConfig.SelectedColorB : 255;
+                        r = lightingModeConfig.SelectedColorR >= 0 ? lightingModeConfig.SelectedColorR : 255;
+                        g = lightingModeConfig.SelectedColorG >= 0 ? lightingModeConfig.SelectedColorG : 255;
+                        b = lightingModeConfig.SelectedColorB >= 0 ? lightingModeConfig.SelectedColorB : 255;
                         LogService.Debug($"InitializeSelectedColorFromConfig: 默认模式 - RGB({r},{g},{b})");
                         break;
                 }
