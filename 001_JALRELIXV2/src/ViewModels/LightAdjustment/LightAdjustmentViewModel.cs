@@ -397,8 +397,8 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                             break;
                         default: // 其他模式使用通用颜色配置
                             r = lightingModeConfig.SelectedColorR > 0 ? lightingModeConfig.SelectedColorR : 0;
-                            g = lightingModeConfig.SelectedColorG > 0 ? lightingModeConfig.SelectedColorG : 255;
-                            b = lightingModeConfig.SelectedColorB > 0 ? lightingModeConfig.SelectedColorB : 255;
+                            g = lightingModeConfig.SelectedColorG >= 0 ? lightingModeConfig.SelectedColorG : 255;
+                            b = lightingModeConfig.SelectedColorB >= 0 ? lightingModeConfig.SelectedColorB : 255;
                             
                             // 亮度
                             hsvBrightness = lightingModeConfig.HSVBrightness > 0 
