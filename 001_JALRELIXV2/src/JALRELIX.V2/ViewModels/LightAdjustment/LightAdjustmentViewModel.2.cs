@@ -272,7 +272,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                     // 额外的UI错误通知
                     System.Windows.Application.Current.Dispatcher.InvokeAsync(() => {
                         // 使用核心提示区域显示错误
-                        View.SetCoreHintError($"设置灯光效果失败: {ex.Message}");
+                        View?.SetCoreHintError($"设置灯光效果失败: {ex.Message}");
                     });
                 }
             });
@@ -341,8 +341,8 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                     case 4: // Twink
                         LogService.Debug("加载闪烁模式(索引4)配置");
                         SelectedBrightness = lightingModeConfig.TwinkBrightness > 0 ? lightingModeConfig.TwinkBrightness : 100;
-                        // 将存储的百分比值转换为档位值
-                        SelectedSpeed = lightingModeConfig.TwinkSpeed > 0 ? ConvertPercentageToSpeedLevel(lightingModeConfig.TwinkSpeed, 4) : 5;
+                        // 存储的即为档位值（与SaveCurrentModeSpeed一致）
+                        SelectedSpeed = lightingModeConfig.TwinkSpeed > 0 ? lightingModeConfig.TwinkSpeed : 5;
                         // 加载闪烁模式的颜色配置
                         LoadColorConfiguration(4);
                         break;
@@ -350,15 +350,15 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                     case 5: // ShootingStar
                         LogService.Debug("加载流星模式(索引5)配置");
                         SelectedBrightness = lightingModeConfig.ShootingStarBrightness > 0 ? lightingModeConfig.ShootingStarBrightness : 100;
-                        // 将存储的百分比值转换为档位值
-                        SelectedSpeed = lightingModeConfig.ShootingStarSpeed > 0 ? ConvertPercentageToSpeedLevel(lightingModeConfig.ShootingStarSpeed, 5) : 5;
+                        // 存储的即为档位值（与SaveCurrentModeSpeed一致）
+                        SelectedSpeed = lightingModeConfig.ShootingStarSpeed > 0 ? lightingModeConfig.ShootingStarSpeed : 5;
                         // 流星模式不需要颜色配置，因为它是彩色移动的
                         break;
 
                     case 6: // Pulsation
                         LogService.Debug("加载脉动模式(索引6)配置");
                         SelectedBrightness = lightingModeConfig.PulsationBrightness > 0 ? lightingModeConfig.PulsationBrightness : 100;
-                        SelectedSpeed = lightingModeConfig.PulsationSpeed > 0 ? ConvertPercentageToSpeedLevel(lightingModeConfig.PulsationSpeed, 6) : 10;
+                        SelectedSpeed = lightingModeConfig.PulsationSpeed > 0 ? lightingModeConfig.PulsationSpeed : 10;
                         // 加载脉动模式的颜色配置
                         LoadColorConfiguration(6);
                         break;
@@ -366,8 +366,8 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                     case 7: // Aurora
                         LogService.Debug("加载极光模式(索引7)配置");
                         SelectedBrightness = lightingModeConfig.AuroraBrightness > 0 ? lightingModeConfig.AuroraBrightness : 100;
-                        // 将存储的百分比值转换为档位值
-                        SelectedSpeed = lightingModeConfig.AuroraSpeed > 0 ? ConvertPercentageToSpeedLevel(lightingModeConfig.AuroraSpeed, 7) : 7;
+                        // 存储的即为档位值（与SaveCurrentModeSpeed一致）
+                        SelectedSpeed = lightingModeConfig.AuroraSpeed > 0 ? lightingModeConfig.AuroraSpeed : 7;
                         // 加载极光模式的颜色配置
                         LoadColorConfiguration(7);
                         break;
