@@ -16,6 +16,7 @@ public class LightingModeViewModel : INotifyPropertyChanged
     private Color _selectedColor = Colors.White;
     private double _brightness = 100;
     private double _saturation = 100;
+    private double _hue; // 颜色无色相（灰、黑）时保留原色相
 
     /// <summary>
     /// 当前选中的颜色
@@ -100,6 +101,7 @@ public class LightingModeViewModel : INotifyPropertyChanged
         _isUpdating = true;
 
         var hsb = new HSBColor(SelectedColor);
+        if (hsb.S > 0 && hsb.B > 0) _hue = hsb.H;
         Brightness = hsb.B * 100;
         Saturation = hsb.S * 100;
 
@@ -117,6 +119,7 @@ public class LightingModeViewModel : INotifyPropertyChanged
         // 创建新的HSBColor，保留当前H，更新S和B
         var newHsb = new HSBColor(SelectedColor)
         {
+            H = _hue,
             S = Saturation / 100,
             B = Brightness / 100
         };
