@@ -1,3 +1,4 @@
+using System.Threading;
 using System.Threading.Tasks;
 using JALRELIX.V2.Services.LightAdjustment;
 using Xunit;
@@ -42,6 +43,22 @@ namespace JALRELIX.V2.Tests
             Assert.Equal(new byte[] { 0x09 }, await ReadSmbus(0x09, 1));
             Assert.True(await controller.ApplyX870ESyncAsync(new[] { "5V_ARGB_2", "5V_ARGB_3" }));
             Assert.Equal(new byte[] { 0x06 }, await ReadSmbus(0x09, 1));
+        }
+
+        [Fact]
+        public async Task StartingAnEffectStopsTheOneBefore()
+        {
+            var controller = new LightingEffectController();
+            using var stop = new CancellationTokenSource();
+
+            var aurora = controller.StartAuroraEffectAsync();
+            await Task.Delay(300); // mid-transition
+            var blink = controller.StartBlinkEffectAsync(0x10, 0x20, 0x30, 0);
+            Assert.Same(aurora, await Task.WhenAny(aurora, Task.Delay(5000)));
+            var pulse = controller.StartPulseEffectAsync(0x40, 0x50, 0x60, 100, stop.Token);
+            Assert.Same(blink, await Task.WhenAny(blink, Task.Delay(5000)));
+            stop.Cancel();
+            Assert.Same(pulse, await Task.WhenAny(pulse, Task.Delay(5000)));
         }
 
         [Fact]

@@ -646,6 +646,7 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
             {
                 return;
             }
+            _isBreathingActive = true;
 
             try
             {
@@ -663,8 +664,6 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
                 // 初始化取消令牌
                 _breathingCts?.Dispose();
                 _breathingCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-
-                _isBreathingActive = true;
 
                 await Task.Run(async () =>
                 {
@@ -712,7 +711,7 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
             }
             catch (Exception ex)
             {
-                Console.WriteLine("呼吸灯效果异常", ex);
+                Console.WriteLine("呼吸灯效果异常: {0}", ex);
             }
             finally
             {
@@ -1160,6 +1159,7 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
             await SetCustomMode();
             _effectCts?.Cancel();
             _effectCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var token = _effectCts.Token;
 
             await Task.Run(async () =>
             {
@@ -1171,7 +1171,7 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
                     ((byte)128, (byte)0, (byte)128)     // 紫色
                 };
 
-                while (!_effectCts.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     // 获取环境光强度
                     var ambientLight = (byte)Math.Clamp(GetAmbientLightLevel() * 0.1, 1, 0x0A);
@@ -1188,7 +1188,7 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
                     await UpdateAllLeds(r, g, b, ambientLight);
 
                     // 每分钟检测一次环境光并评估色温变化
-                    await Task.Delay(60000, _effectCts.Token);
+                    await Task.Delay(60000, token);
                 }
             }, _effectCts.Token);
         }
@@ -1201,16 +1201,17 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
             await SetCustomMode();
             _effectCts?.Cancel();
             _effectCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var token = _effectCts.Token;
 
             await Task.Run(async () =>
             {
                 var isOn = true;
 
-                while (!_effectCts.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     await UpdateAllLeds(isOn ? r : (byte)0, isOn ? g : (byte)0, isOn ? b : (byte)0, 0x0A);
                     isOn = !isOn;
-                    await Task.Delay(intervalMs, _effectCts.Token);
+                    await Task.Delay(intervalMs, token);
                 }
             }, _effectCts.Token);
         }
@@ -1223,13 +1224,14 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
             await SetCustomMode();
             _effectCts?.Cancel();
             _effectCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var token = _effectCts.Token;
 
             await Task.Run(async () =>
             {
                 var position = 0;
                 const int meteorLength = 5;
 
-                while (!_effectCts.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     // 设置头部LED高亮
                     await SetSingleLed(position, r, g, b, 0x0A);
@@ -1243,12 +1245,11 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
                         }
 
                     // 擦除尾巴
-                    if (position - meteorLength + 1 >= 0)
-                        await SetSingleLed(position - meteorLength + 1, 0, 0, 0, 0);
+                    await SetSingleLed((position - meteorLength + 1 + 64) % 64, 0, 0, 0, 0);
 
                     // 下一个位置（假设有一个环形LED，64个LED）
                     position = (position + 1) % 64;
-                    await Task.Delay(speedMs, _effectCts.Token);
+                    await Task.Delay(speedMs, token);
                 }
             }, _effectCts.Token);
         }
@@ -1261,18 +1262,19 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
             await SetCustomMode();
             _effectCts?.Cancel();
             _effectCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var token = _effectCts.Token;
 
             await Task.Run(async () =>
             {
                 // 定义脉冲光的亮度等级
                 var brightnessLevels = new[] { 0x03, 0x06, 0x0A, 0x06, 0x03 };
 
-                while (!_effectCts.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     foreach (var br in brightnessLevels)
                     {
                         await UpdateAllLeds(r, g, b, (byte)br);
-                        await Task.Delay(intervalMs / brightnessLevels.Length, _effectCts.Token);
+                        await Task.Delay(intervalMs / brightnessLevels.Length, token);
                     }
                 }
             }, _effectCts.Token);
@@ -1286,6 +1288,7 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
             await SetCustomMode();
             _effectCts?.Cancel();
             _effectCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var token = _effectCts.Token;
 
             await Task.Run(async () =>
             {
@@ -1297,15 +1300,15 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
                     new byte[] { 0x00, 0xFF, 0x7F }  // 春天绿
                 };
 
-                while (!_effectCts.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     // 随机选春两种颜色间的过渡
                     var fromColor = colors[_random.Next(colors.Length)];
                     var toColor = colors[_random.Next(colors.Length)];
 
                     await SmoothTransition(fromColor[0], fromColor[1], fromColor[2],
-                                            toColor[0], toColor[1], toColor[2], 5000);
-                    await Task.Delay(2000, _effectCts.Token);
+                                            toColor[0], toColor[1], toColor[2], 5000, token);
+                    await Task.Delay(2000, token);
                 }
             }, _effectCts.Token);
         }
@@ -1355,14 +1358,14 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
         /// 平稳色彩过渡
         /// </summary>
         private async Task SmoothTransition(byte startR, byte startG, byte startB,
-                                            byte endR, byte endG, byte endB, int durationMs)
+                                            byte endR, byte endG, byte endB, int durationMs, CancellationToken token)
         {
             const int steps = 100;
             var delay = durationMs / steps;
 
             for (var i = 0; i <= steps; i++)
             {
-                if (_effectCts.Token.IsCancellationRequested)
+                if (token.IsCancellationRequested)
                     break;
 
                 var ratio = (double)i / steps;
