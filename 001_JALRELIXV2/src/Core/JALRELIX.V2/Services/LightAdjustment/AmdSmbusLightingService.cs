@@ -267,12 +267,12 @@ public class AmdSmbusLightingService
                 return false;
             }
 
-            if (!await WriteDataAsync(LIGHT_MODE_CMD, new byte[] { 5 }))
+            if (enable && !await WriteDataAsync(LIGHT_MODE_CMD, new byte[] { 5 }))
             {
                 return false;
             }
 
-            if (!await WriteDataAsync(MCU_SLAVE_ADDR, new[] { (byte)0x32 }))
+            if (enable && !await WriteDataAsync(MCU_SLAVE_ADDR, new[] { (byte)0x32 }))
             {
                 return false;
             }
@@ -308,6 +308,7 @@ public class AmdSmbusLightingService
                 return false;
             }
 
+            StopAudioCapture();
             _audioCapture = new WasapiLoopbackCapture(devices[0])
             {
                 ShareMode = AudioClientShareMode.Shared,
@@ -383,6 +384,7 @@ public class AmdSmbusLightingService
     {
         if (!_isInitialized) throw new InvalidOperationException("硬件未初始化");
         if (_isBreathingActive) return;
+        _isBreathingActive = true;
 
         try
         {
@@ -397,7 +399,6 @@ public class AmdSmbusLightingService
 
             _breathingCts?.Dispose();
             _breathingCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            _isBreathingActive = true;
 
             await Task.Run(async () =>
             {
@@ -447,7 +448,7 @@ public class AmdSmbusLightingService
         }
         catch (Exception ex)
         {
-            Console.WriteLine("呼吸灯效果异常", ex);
+            Console.WriteLine("呼吸灯效果异常: {0}", ex);
         }
         finally
         {
@@ -487,7 +488,7 @@ public class AmdSmbusLightingService
         {
             if (disposing)
             {
-                NativeMethods.CloseDeviceFile();
+                StopAudioCapture();
             }
 
             try

@@ -118,12 +118,7 @@ public class AmdSmbusService : IDisposable
     {
         if (!_disposedValue)
         {
-            if (disposing)
-            {
-                // 确保关闭设备文件
-                CloseDeviceFile();
-            }
-
+            // 确保关闭设备文件
             try
             {
                 if (_isInitialized)
