@@ -21,10 +21,10 @@ public class AudioCaptureService : IDisposable
     private void OnDataAvailable(object? sender, WaveInEventArgs e)
     {
         // 转换为浮点数组
-        float[] buffer = new float[e.BytesRecorded / 2];
+        float[] buffer = new float[e.BytesRecorded / 4];
         for (int i = 0; i < buffer.Length; i++)
         {
-            buffer[i] = BitConverter.ToInt16(e.Buffer, i * 2) / 32768f;
+            buffer[i] = BitConverter.ToSingle(e.Buffer, i * 4);
         }
 
         // 执行FFT
