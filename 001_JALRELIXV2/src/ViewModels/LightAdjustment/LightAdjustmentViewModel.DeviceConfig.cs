@@ -720,7 +720,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             // 加载基础配置（用于UI绑定）
             SelectedBrightness = config.SelectedBrightness;
             SelectedSpeed = config.SelectedSpeed;
-            SelectedColor = Color.FromRgb((byte)config.SelectedColorR, (byte)config.SelectedColorG, (byte)config.SelectedColorB);
+            SelectedColor = Color.FromRgb(config.SelectedColorR, config.SelectedColorG, config.SelectedColorB);
 
             // 加载基础配置
             lightingModeConfig.LightingItem = config.LightingItem;

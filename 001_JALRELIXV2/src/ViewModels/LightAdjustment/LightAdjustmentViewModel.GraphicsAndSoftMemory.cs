@@ -155,7 +155,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                             
                             if (speedRegisterAddress != 0x00 && selectedMode.EffectKey != "OFF" && selectedMode.EffectKey != "Customize")
                             {
-                                bool speedResult = graphicsService.WriteByte(speedRegisterAddress, (byte)speedRegister);
+                                bool speedResult = graphicsService.WriteByte(speedRegisterAddress, speedRegister);
                                 if (speedResult)
                                 {
                                     LogService.Debug($"显卡设备 {graphics.Name} 速度设置成功: {graphics.ModeConfig.Speed} -> 0x{speedRegister:X2} (寄存器0x{speedRegisterAddress:X2})");

@@ -246,7 +246,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                 try
                 {
                     // 在后台线程加载配置
-                    LoadModeConfiguration((int)lightingModeConfig.LightingItem);
+                    LoadModeConfiguration(lightingModeConfig.LightingItem);
                     
                     // 直接获取当前选中的颜色
                     System.Windows.Media.Color selectedColor = System.Windows.Media.Color.FromRgb(lightingModeConfig.SingleColor.R, 

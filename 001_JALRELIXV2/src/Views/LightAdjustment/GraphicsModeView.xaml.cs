@@ -314,7 +314,7 @@ namespace JALRELIX.V2.Views.LightAdjustment
         private void RenderBrush(double brightness)
         {
             //生成RGB颜色值
-            MemoryRGBColor rgbColor = new MemoryRGBColor(((Color)CurHighestBrightnessColor).A, (int)(((Color)CurHighestBrightnessColor).R * brightness), (int)(((Color)CurHighestBrightnessColor).G * brightness), (int)(((Color)CurHighestBrightnessColor).B * brightness));
+            MemoryRGBColor rgbColor = new MemoryRGBColor(CurHighestBrightnessColor.A, (int)(CurHighestBrightnessColor.R * brightness), (int)(CurHighestBrightnessColor.G * brightness), (int)(CurHighestBrightnessColor.B * brightness));
             GraphicsCurrentBrush = rgbColor.MemorySolidColorBrush;
         }
        

@@ -1123,7 +1123,7 @@ public partial class LightAdjustmentView : UserControl
         var lightingModeView = this.FindName("lightingModeView") as LightingModeView;
         if (lightingModeView != null)
         {
-            var speedBar = (lightingModeView as LightingModeView)?.FindName("SpeedBar") as SpeedProgressBar;
+            var speedBar = lightingModeView?.FindName("SpeedBar") as SpeedProgressBar;
             if (speedBar != null)
             {
                 speedBar.SetValue(value);
@@ -1161,7 +1161,7 @@ public partial class LightAdjustmentView : UserControl
         var lightingModeView = this.FindName("lightingModeView") as LightingModeView;
         if (lightingModeView != null)
         {
-            var brightnessBar = (lightingModeView as LightingModeView)?.FindName("BrightnessBar") as BrightnessProgressBar;
+            var brightnessBar = lightingModeView?.FindName("BrightnessBar") as BrightnessProgressBar;
             if (brightnessBar != null)
             {
                 brightnessBar.SetValue(value);
@@ -1232,17 +1232,17 @@ public partial class LightAdjustmentView : UserControl
             return;
         }
 
-        var cirThumb = (lightingModeView as LightingModeView)?.FindName("cirThumb") as CirThumb;
-        var slider = (lightingModeView as LightingModeView)?.FindName("transparentSlideblock") as ColorSlider;
-        var brightnessSlider = (lightingModeView as LightingModeView)?.FindName("BrightnessBar") as BrightnessProgressBar;
-        var speedSlider = (lightingModeView as LightingModeView)?.FindName("SpeedBar") as SpeedProgressBar;
-        var colorPreview = (lightingModeView as LightingModeView)?.FindName("ColorPreview") as Label;
-        var txtR = (lightingModeView as LightingModeView)?.FindName("txtR") as TextBox;
-        var txtG = (lightingModeView as LightingModeView)?.FindName("txtG") as TextBox;
-        var txtB = (lightingModeView as LightingModeView)?.FindName("txtB") as TextBox;
-        var txtH = (lightingModeView as LightingModeView)?.FindName("txtH") as TextBox;
-        var txtS = (lightingModeView as LightingModeView)?.FindName("txtS") as TextBox;
-        var txtV = (lightingModeView as LightingModeView)?.FindName("txtV") as TextBox;
+        var cirThumb = lightingModeView?.FindName("cirThumb") as CirThumb;
+        var slider = lightingModeView?.FindName("transparentSlideblock") as ColorSlider;
+        var brightnessSlider = lightingModeView?.FindName("BrightnessBar") as BrightnessProgressBar;
+        var speedSlider = lightingModeView?.FindName("SpeedBar") as SpeedProgressBar;
+        var colorPreview = lightingModeView?.FindName("ColorPreview") as Label;
+        var txtR = lightingModeView?.FindName("txtR") as TextBox;
+        var txtG = lightingModeView?.FindName("txtG") as TextBox;
+        var txtB = lightingModeView?.FindName("txtB") as TextBox;
+        var txtH = lightingModeView?.FindName("txtH") as TextBox;
+        var txtS = lightingModeView?.FindName("txtS") as TextBox;
+        var txtV = lightingModeView?.FindName("txtV") as TextBox;
 
         var colorButtons = this.FindVisualChildren<Button>(lightingModeView)
             .Where(b => b.Style?.TargetType == typeof(Button))
@@ -1517,17 +1517,17 @@ public partial class LightAdjustmentView : UserControl
             return;
         }
 
-        var cirThumb = (memoryModeView as MemoryModeView)?.FindName("cirThumb") as MemoryCirThumb;
-        var slider = (memoryModeView as MemoryModeView)?.FindName("transparentSlideblock") as MemoryColorSlider;
-        var brightnessSlider = (memoryModeView as MemoryModeView)?.FindName("BrightnessProgressSlider") as Slider;
-        var speedSlider = (memoryModeView as MemoryModeView)?.FindName("SpeedProgressSlider") as Slider;
-        var colorPreview = (memoryModeView as MemoryModeView)?.FindName("ColorPreview") as Label;
-        var txtR = (memoryModeView as MemoryModeView)?.FindName("txtR") as TextBox;
-        var txtG = (memoryModeView as MemoryModeView)?.FindName("txtG") as TextBox;
-        var txtB = (memoryModeView as MemoryModeView)?.FindName("txtB") as TextBox;
-        var txtH = (memoryModeView as MemoryModeView)?.FindName("txtH") as TextBox;
-        var txtS = (memoryModeView as MemoryModeView)?.FindName("txtS") as TextBox;
-        var txtV = (memoryModeView as MemoryModeView)?.FindName("txtV") as TextBox;
+        var cirThumb = memoryModeView?.FindName("cirThumb") as MemoryCirThumb;
+        var slider = memoryModeView?.FindName("transparentSlideblock") as MemoryColorSlider;
+        var brightnessSlider = memoryModeView?.FindName("BrightnessProgressSlider") as Slider;
+        var speedSlider = memoryModeView?.FindName("SpeedProgressSlider") as Slider;
+        var colorPreview = memoryModeView?.FindName("ColorPreview") as Label;
+        var txtR = memoryModeView?.FindName("txtR") as TextBox;
+        var txtG = memoryModeView?.FindName("txtG") as TextBox;
+        var txtB = memoryModeView?.FindName("txtB") as TextBox;
+        var txtH = memoryModeView?.FindName("txtH") as TextBox;
+        var txtS = memoryModeView?.FindName("txtS") as TextBox;
+        var txtV = memoryModeView?.FindName("txtV") as TextBox;
 
         var colorButtons = this.FindVisualChildren<Button>(memoryModeView)
             .Where(b => b.Style?.TargetType == typeof(Button))
@@ -2531,11 +2531,11 @@ public partial class LightAdjustmentView : UserControl
 
             LogMessage($"UpdateAllDevicesControlStates: 颜色={isColorEnabled}, 速度={isSpeedEnabled}, 亮度={isBrightnessEnabled}");
 
-            var colorImage = (allDevicesView as LightingModeView)?.FindName("img") as Image;
-            var cirThumb = (allDevicesView as LightingModeView)?.FindName("cirThumb") as FrameworkElement;
-            var ellipseMask = (allDevicesView as LightingModeView)?.FindName("ellipesMask") as System.Windows.Shapes.Ellipse;
-            var speedSlider = (allDevicesView as LightingModeView)?.FindName("SpeedBar") as FrameworkElement;
-            var brightnessSlider = (allDevicesView as LightingModeView)?.FindName("BrightnessBar") as FrameworkElement;
+            var colorImage = allDevicesView?.FindName("img") as Image;
+            var cirThumb = allDevicesView?.FindName("cirThumb") as FrameworkElement;
+            var ellipseMask = allDevicesView?.FindName("ellipesMask") as System.Windows.Shapes.Ellipse;
+            var speedSlider = allDevicesView?.FindName("SpeedBar") as FrameworkElement;
+            var brightnessSlider = allDevicesView?.FindName("BrightnessBar") as FrameworkElement;
 
             if (colorImage != null)
             {
@@ -2593,7 +2593,7 @@ public partial class LightAdjustmentView : UserControl
         {
             LogMessage("LoadColorConfigurationToAllDevices: 开始加载颜色配置");
             
-            var colorSlider = (allDevicesView as LightingModeView)?.FindName("transparentSlideblock") as ColorSlider;
+            var colorSlider = allDevicesView?.FindName("transparentSlideblock") as ColorSlider;
             if (colorSlider != null)
             {
                 LogMessage($"LoadColorConfigurationToAllDevices: 找到transparentSlideblock，当前值={colorSlider.Value}");
@@ -2770,8 +2770,8 @@ public partial class LightAdjustmentView : UserControl
                 return;
             }
             
-            var brightnessSlider = (graphicsModeView as GraphicsModeView)?.FindName("BrightnessProgressSlider") as BrightnessProgressBar;
-            var speedSlider = (graphicsModeView as GraphicsModeView)?.FindName("SpeedProgressSlider") as Slider;
+            var brightnessSlider = graphicsModeView?.FindName("BrightnessProgressSlider") as BrightnessProgressBar;
+            var speedSlider = graphicsModeView?.FindName("SpeedProgressSlider") as Slider;
 
             bool isSpeedMode = effectKey == "Rainbow" || effectKey == "Runway" || effectKey == "OneColor" || effectKey == "Seria";
             bool isCustomizeMode = effectKey == "Customize";
@@ -2847,17 +2847,17 @@ public partial class LightAdjustmentView : UserControl
             return;
         }
 
-        var cirThumb = (graphicsModeView as GraphicsModeView)?.FindName("cirThumb") as MemoryCirThumb;
-        var slider = (graphicsModeView as GraphicsModeView)?.FindName("transparentSlideblock") as MemoryColorSlider;
-        var brightnessSlider = (graphicsModeView as GraphicsModeView)?.FindName("BrightnessProgressSlider") as BrightnessProgressBar;
-        var speedSlider = (graphicsModeView as GraphicsModeView)?.FindName("SpeedProgressSlider") as Slider;
-        var colorPreview = (graphicsModeView as GraphicsModeView)?.FindName("ColorPreview") as Label;
-        var txtR = (graphicsModeView as GraphicsModeView)?.FindName("txtR") as TextBox;
-        var txtG = (graphicsModeView as GraphicsModeView)?.FindName("txtG") as TextBox;
-        var txtB = (graphicsModeView as GraphicsModeView)?.FindName("txtB") as TextBox;
-        var txtH = (graphicsModeView as GraphicsModeView)?.FindName("txtH") as TextBox;
-        var txtS = (graphicsModeView as GraphicsModeView)?.FindName("txtS") as TextBox;
-        var txtV = (graphicsModeView as GraphicsModeView)?.FindName("txtV") as TextBox;
+        var cirThumb = graphicsModeView?.FindName("cirThumb") as MemoryCirThumb;
+        var slider = graphicsModeView?.FindName("transparentSlideblock") as MemoryColorSlider;
+        var brightnessSlider = graphicsModeView?.FindName("BrightnessProgressSlider") as BrightnessProgressBar;
+        var speedSlider = graphicsModeView?.FindName("SpeedProgressSlider") as Slider;
+        var colorPreview = graphicsModeView?.FindName("ColorPreview") as Label;
+        var txtR = graphicsModeView?.FindName("txtR") as TextBox;
+        var txtG = graphicsModeView?.FindName("txtG") as TextBox;
+        var txtB = graphicsModeView?.FindName("txtB") as TextBox;
+        var txtH = graphicsModeView?.FindName("txtH") as TextBox;
+        var txtS = graphicsModeView?.FindName("txtS") as TextBox;
+        var txtV = graphicsModeView?.FindName("txtV") as TextBox;
 
         var colorButtons = this.FindVisualChildren<Button>(graphicsModeView)
             .Where(b => b.Style?.TargetType == typeof(Button))
@@ -2882,7 +2882,7 @@ public partial class LightAdjustmentView : UserControl
 
         LogMessage($"设置显卡模式控件状态: {effectKey}");
         
-        var brightnessBar = (graphicsModeView as GraphicsModeView)?.FindName("BrightnessProgressSlider") as BrightnessProgressBar;
+        var brightnessBar = graphicsModeView?.FindName("BrightnessProgressSlider") as BrightnessProgressBar;
         
         switch (effectKey)
         {

@@ -212,7 +212,7 @@ namespace JALRELIX.V2.Views.LightAdjustment
         /// <param name="brightness">亮度</param>
         private void RenderBrush(double brightness)
         {
-            var colorRGB = new MemoryRGBColor((int)CurHighestBrightnessColor.A, (int)(CurHighestBrightnessColor.R * brightness), (int)(CurHighestBrightnessColor.G * brightness), (int)(CurHighestBrightnessColor.B * brightness));
+            var colorRGB = new MemoryRGBColor(CurHighestBrightnessColor.A, (int)(CurHighestBrightnessColor.R * brightness), (int)(CurHighestBrightnessColor.G * brightness), (int)(CurHighestBrightnessColor.B * brightness));
             MemoryCurrentBrush = colorRGB.MemorySolidColorBrush;
         }
 
