@@ -17,16 +17,16 @@ public partial class PopupPositionConverter : IValueConverter
 			{
 				try
 				{
-					var window = FindParent<System.Windows.Controls.UserControl>(element);
+					var userControl = FindParent<System.Windows.Controls.UserControl>(element);
 
-					if (window == null)
+					if (userControl == null)
 						return 0;
 
-					var relativePos = element.TranslatePoint(new Point(0, 0), window);
-					var screenPos = window.PointToScreen(relativePos);
+					var relativePos = element.TranslatePoint(new Point(0, 0), userControl);
+					var screenPos = userControl.PointToScreen(relativePos);
 
 					// Handle DPI scaling
-					DpiScale dpi = VisualTreeHelper.GetDpi(window);
+					DpiScale dpi = VisualTreeHelper.GetDpi(userControl);
 					return axis == "X" ? (screenPos.X / dpi.DpiScaleX) + 10 : (screenPos.Y / dpi.DpiScaleY) + 30;
 				}
 				catch (Exception) // If something goes wrong, fall back to default
