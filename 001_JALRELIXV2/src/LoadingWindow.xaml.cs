@@ -12,8 +12,7 @@ namespace JALRELIX.V2
             InitializeComponent();
 
             // 动态设置GIF
-            var gifImage = new BitmapImage(new Uri("pack://application:,,,/Images/scan.gif"));
-            LoadingGif.Source = gifImage;
+            LoadingGif.Source = new BitmapImage(new Uri("pack://application:,,,/Images/scan.gif"));
         }
     }
 }

@@ -496,8 +496,7 @@ namespace JALRELIX.V2.ViewModels
                 }
 
                 // 獲取功耗值
-                float powerValue = powerSensor.Value ?? 0.0f;
-                return powerValue;
+                return powerSensor.Value ?? 0.0f;
             }
             catch (Exception)
             {

@@ -211,9 +211,7 @@ namespace JALRELIX.V2.Config.LightAdjustment
                 if (File.Exists(filePath))
                 {
                     string jsonContent = File.ReadAllText(filePath);
-                    var config = JsonConvert.DeserializeObject<LightingModeConfig>(jsonContent) ?? new LightingModeConfig();
-
-                    return config;
+                    return JsonConvert.DeserializeObject<LightingModeConfig>(jsonContent) ?? new LightingModeConfig();
                 }
             }
             catch (Exception)
