@@ -603,7 +603,7 @@ namespace JALRELIX.V2.ViewModels
                 // 獲取 DPI
                 int dpi = GetDpi();
 
-                DisplayName = GetDisplayName(); // 使用新的方法
+                DisplayName = GetDisplayName();
 
                 // 設置顯示資訊
                 Resolution = $"{width}x{height}";

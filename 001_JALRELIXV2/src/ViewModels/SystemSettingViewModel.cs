@@ -18,13 +18,11 @@ namespace JALRELIX.V2.ViewModels
     /// </summary>
     public class SystemSettingViewModel : BindableBase
     {
-        #region  新增
         private readonly FirmwareUpdateService _firmwareUpdateService;
         private SystemSettingViewModel.FwButtonState _currentFwState;
         private bool _isChecking;
         private string _fwButtonText = AppResources.GetString("CheckingFirmware");
         private bool _isFwButtonEnabled = true;
-        #endregion
         #region  私有字段
         private bool _isAutoStartEnabled;
         private bool _isCloseEnabled;
