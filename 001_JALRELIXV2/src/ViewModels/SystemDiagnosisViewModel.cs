@@ -496,8 +496,7 @@ namespace JALRELIX.V2.ViewModels
                 }
 
                 // 獲取功耗值
-                float powerValue = powerSensor.Value ?? 0.0f;
-                return powerValue;
+                return powerSensor.Value ?? 0.0f;
             }
             catch (Exception)
             {
@@ -604,7 +603,7 @@ namespace JALRELIX.V2.ViewModels
                 // 獲取 DPI
                 int dpi = GetDpi();
 
-                DisplayName = GetDisplayName(); // 使用新的方法
+                DisplayName = GetDisplayName();
 
                 // 設置顯示資訊
                 Resolution = $"{width}x{height}";
