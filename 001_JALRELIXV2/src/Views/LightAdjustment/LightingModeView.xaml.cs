@@ -238,22 +238,22 @@ namespace JALRELIX.V2.Views.LightAdjustment
             // update thumbslider position
             if (_callbackOperation)
             {
-                LightingModeView lightAdjustment = d as LightingModeView;
+                LightingModeView lightingModeView = d as LightingModeView;
 
                 var brush = e.NewValue as SolidColorBrush;
 
                 var newPoint = Utility.GetPointLocationBySolidColorBrush(brush, new Point(140, 140), 130);
 
-                lightAdjustment?.cirThumb.SetPosition(newPoint);
+                lightingModeView?.cirThumb.SetPosition(newPoint);
 
 
                 //set saturation
                 var hsb = new HSBColor(brush.Color);
 
                 //set brightness
-                lightAdjustment.transparentSlideblock.EndGradientColor = brush.Color;
-                lightAdjustment.transparentSlideblock.Value = hsb.B * 100;
-                lightAdjustment.ellipesMask.Opacity = 1 - hsb.B;
+                lightingModeView.transparentSlideblock.EndGradientColor = brush.Color;
+                lightingModeView.transparentSlideblock.Value = hsb.B * 100;
+                lightingModeView.ellipesMask.Opacity = 1 - hsb.B;
 
                 //set saturation
                 hsb.S = 1;
