@@ -196,11 +196,11 @@ namespace JALRELIX.V2.Views.LightAdjustment
 
         void RenderBrush(double brightness)
         {
-            RGBColor MaxBrightness = new RGBColor(CurHighestBrightnessColor.A,
+            RGBColor rgbColor = new RGBColor(CurHighestBrightnessColor.A,
                 (int)(CurHighestBrightnessColor.R * brightness),
                 (int)(CurHighestBrightnessColor.G * brightness),
                 (int)(CurHighestBrightnessColor.B * brightness));
-            CurrentBrush = MaxBrightness.SolidColorBrush;
+            CurrentBrush = rgbColor.SolidColorBrush;
         }
 
         private void saturationSlideblock_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
