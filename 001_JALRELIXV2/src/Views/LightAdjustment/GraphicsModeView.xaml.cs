@@ -210,17 +210,17 @@ namespace JALRELIX.V2.Views.LightAdjustment
         {
              if (_callbackOperation)
              {
-                GraphicsModeView jAControl = d as GraphicsModeView;
+                GraphicsModeView graphicsModeView = d as GraphicsModeView;
 
                 SolidColorBrush newBrush = e.NewValue as SolidColorBrush;
                 Point point = MemoryExension.MemoryUtility.GetPointLocationBySolidColorBrush(newBrush, new Point(140, 140), 130);
-                jAControl?.cirThumb.SetPosition(point);
+                graphicsModeView?.cirThumb.SetPosition(point);
 
                 MemoryHSBColor color = new MemoryHSBColor(newBrush.Color);
                 // 由于新增的其他卡色较浅也置底的内容 所以相对来说重新设计了数据套娃流程
-                jAControl.transparentSlideblock.MemoryEndGradientColor = newBrush.Color; 
-                jAControl.transparentSlideblock.Value = color.B * 100;
-                jAControl.ellipesMask.Opacity = 1 - color.B;
+                graphicsModeView.transparentSlideblock.MemoryEndGradientColor = newBrush.Color; 
+                graphicsModeView.transparentSlideblock.Value = color.B * 100;
+                graphicsModeView.ellipesMask.Opacity = 1 - color.B;
                 color.S = 1;
                 _callbackOperation = false;
              }
