@@ -83,11 +83,11 @@ namespace JALRELIX.V2.Views.LightAdjustment
             double angle = 0;
             Vector distance = Point.Subtract(obj, new Point(radius + 10, radius + 10));
             //计算角度
-            double x = Math.Atan(distance.Y / distance.X) * 180 / Math.PI;
+            double theta = Math.Atan(distance.Y / distance.X) * 180 / Math.PI;
             if (distance.X < 0)
-                angle = 270 + x;
+                angle = 270 + theta;
             else if (distance.X > 0)
-                angle = 90 + x;
+                angle = 90 + theta;
             else if (distance.Y < 0)
                 angle = 0;
             else if (distance.Y > 0)
@@ -153,11 +153,11 @@ namespace JALRELIX.V2.Views.LightAdjustment
                                     double angle = 0;
                                     Vector distance = Point.Subtract(new Point(x, y), new Point(radius + 10, radius + 10));
                                     //计算角度
-                                    double o = Math.Atan(distance.Y / distance.X) * 180 / Math.PI;
+                                    double theta = Math.Atan(distance.Y / distance.X) * 180 / Math.PI;
                                     if (distance.X < 0)
-                                        angle = 270 + o;
+                                        angle = 270 + theta;
                                     else if (distance.X > 0)
-                                        angle = 90 + o;
+                                        angle = 90 + theta;
                                     else if (distance.Y < 0)
                                         angle = 0;
                                     else if (distance.Y > 0)
