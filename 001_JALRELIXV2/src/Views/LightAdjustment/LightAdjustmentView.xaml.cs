@@ -2153,8 +2153,7 @@ public partial class LightAdjustmentView : UserControl
         try
         {
             var checkBox = sender as System.Windows.Controls.Primitives.ToggleButton;
-            var dataContext = checkBox?.DataContext;
-            var memoryItem = dataContext as MemoryItem;
+            var memoryItem = checkBox?.DataContext as MemoryItem;
             if (memoryItem != null)
             {
                 LogMessage($"内存设备复选框选中: {memoryItem.Name}");
@@ -2191,8 +2190,7 @@ public partial class LightAdjustmentView : UserControl
         try
         {
             var checkBox = sender as System.Windows.Controls.Primitives.ToggleButton;
-            var dataContext = checkBox?.DataContext;
-            var memoryItem = dataContext as MemoryItem;
+            var memoryItem = checkBox?.DataContext as MemoryItem;
             if (memoryItem != null)
             {
                 LogMessage($"内存设备复选框取消选中: {memoryItem.Name}");
