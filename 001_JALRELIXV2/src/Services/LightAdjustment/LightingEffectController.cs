@@ -429,11 +429,11 @@ try
 {
 // 先发送彩虹模式命令
 await Task.Delay(10);
-var result = await _smbusService.WriteCommandAsync(LIGHT_MODE_CMD, new byte[] { 0x00 });
+var result = await _smbusService.WriteCommandAsync(LIGHT_MODE_CMD, new byte[] { RAINBOW_MODE_CMD });
 if (result)
 {
 // 然后发送固定亮灯数
-await SetFixedLedCountAsync(0x3C);
+await SetFixedLedCountAsync(DEFAULT_LED_COUNT);
 }
 return result;
 }
@@ -474,7 +474,7 @@ var result = await _smbusService.WriteCommandAsync(LIGHT_MODE_CMD, new byte[] { 
 if (result)
 {
 // 然后发送固定亮灯数
-await SetFixedLedCountAsync(0x3C);
+await SetFixedLedCountAsync(DEFAULT_LED_COUNT);
 }
 return result;
 }
@@ -519,7 +519,7 @@ public async Task<bool> SetSingleColorAsync(byte r, byte g, byte b)
         if (modeSuccess)
         {
             // 添加固定亮灯数命令
-            await SetFixedLedCountAsync(0x3C);
+            await SetFixedLedCountAsync(DEFAULT_LED_COUNT);
         }
         
         return modeSuccess;
@@ -788,7 +788,7 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
                 if (result)
                 {
                     // 然后发送固定亮灯数
-                    await SetFixedLedCountAsync(0x3C);
+                    await SetFixedLedCountAsync(DEFAULT_LED_COUNT);
                 }
                 return result;
             }
@@ -1174,7 +1174,7 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
                 while (!token.IsCancellationRequested)
                 {
                     // 获取环境光强度
-                    var ambientLight = (byte)Math.Clamp(GetAmbientLightLevel() * 0.1, 1, 0x0A);
+                    var ambientLight = (byte)Math.Clamp(GetAmbientLightLevel() * 0.1, 1, MAX_BRIGHTNESS);
 
                     // 根据时间选择色温
                     var hour = DateTime.Now.Hour;
@@ -1209,7 +1209,7 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
 
                 while (!token.IsCancellationRequested)
                 {
-                    await UpdateAllLeds(isOn ? r : (byte)0, isOn ? g : (byte)0, isOn ? b : (byte)0, 0x0A);
+                    await UpdateAllLeds(isOn ? r : (byte)0, isOn ? g : (byte)0, isOn ? b : (byte)0, MAX_BRIGHTNESS);
                     isOn = !isOn;
                     await Task.Delay(intervalMs, token);
                 }
@@ -1234,13 +1234,13 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
                 while (!token.IsCancellationRequested)
                 {
                     // 设置头部LED高亮
-                    await SetSingleLed(position, r, g, b, 0x0A);
+                    await SetSingleLed(position, r, g, b, MAX_BRIGHTNESS);
 
                     // 设置尾部灯光渐暗
                     for (var i = 1; i <= 3; i++)
                         if (position - i >= 0)
                         {
-                            var trailBr = (byte)(0x0A - i * 2);
+                            var trailBr = (byte)(MAX_BRIGHTNESS - i * 2);
                             await SetSingleLed(position - i, r, g, b, trailBr);
                         }
 
@@ -1376,7 +1376,7 @@ private async Task<bool> ReEnableModeByIndexAsync(int modeIndex)
                 var b = (byte)(startB + (endB - startB) * ratio);
 
                 // 更新LED
-                await UpdateAllLeds(r, g, b, 0x0A);
+                await UpdateAllLeds(r, g, b, MAX_BRIGHTNESS);
                 await Task.Delay(delay);
             }
         }
