@@ -297,7 +297,7 @@ namespace JALRELIX.V2.Services
                     foreach (ManagementBaseObject mbo in results)
                     {
                         using var release = mbo;
-                        return (byte[])((ManagementObject)mbo)["SMBiosData"];
+                        return (byte[])mbo["SMBiosData"];
                     }
                 }
             }
