@@ -392,7 +392,7 @@ try
         }
 
 /// <summary>
-/// 设置灯光亮度 - 增强调试版本
+/// 设置灯光亮度
 /// </summary>
 /// <param name="level">亮度级别 (0x00-0x0A, 值越大越亮)</param>
 /// <returns>设置结果</returns>
