@@ -705,73 +705,73 @@ public partial class LightAdjustmentViewModel : BindableBase
         var currentColor = colorForSave.ToString();
 
         // 根据当前模式名称保存到对应的参数块
-        var colorElements = (Brightness: _selectedBrightness, Speed: _selectedSpeed, ColorHex: currentColor, Min: 0.0, Max: 100.0, X870EMax: 100.0);
+        var currentParams = (Brightness: _selectedBrightness, Speed: _selectedSpeed, ColorHex: currentColor, Min: 0.0, Max: 100.0, X870EMax: 100.0);
 
         switch (currentModeName)
         {
             case "SingleColor":
-                _currentPageData.SingleColorParams.Brightness = colorElements.Brightness;
-                _currentPageData.SingleColorParams.Speed = colorElements.Speed;
-                _currentPageData.SingleColorParams.ColorHex = colorElements.ColorHex;
+                _currentPageData.SingleColorParams.Brightness = currentParams.Brightness;
+                _currentPageData.SingleColorParams.Speed = currentParams.Speed;
+                _currentPageData.SingleColorParams.ColorHex = currentParams.ColorHex;
                 break;
             case "Serial":
-                _currentPageData.GradientParams.Brightness = colorElements.Brightness;
-                _currentPageData.GradientParams.Speed = colorElements.Speed;
-                _currentPageData.GradientParams.ColorHex = colorElements.ColorHex;
+                _currentPageData.GradientParams.Brightness = currentParams.Brightness;
+                _currentPageData.GradientParams.Speed = currentParams.Speed;
+                _currentPageData.GradientParams.ColorHex = currentParams.ColorHex;
                 break;
             case "Breath":
-                _currentPageData.BreathParams.Brightness = colorElements.Brightness;
-                _currentPageData.BreathParams.Speed = colorElements.Speed;
-                _currentPageData.BreathParams.ColorHex = colorElements.ColorHex;
+                _currentPageData.BreathParams.Brightness = currentParams.Brightness;
+                _currentPageData.BreathParams.Speed = currentParams.Speed;
+                _currentPageData.BreathParams.ColorHex = currentParams.ColorHex;
                 break;
             case "Twink":
-                _currentPageData.TwinkleParams.Brightness = colorElements.Brightness;
-                _currentPageData.TwinkleParams.Speed = colorElements.Speed;
-                _currentPageData.TwinkleParams.ColorHex = colorElements.ColorHex;
+                _currentPageData.TwinkleParams.Brightness = currentParams.Brightness;
+                _currentPageData.TwinkleParams.Speed = currentParams.Speed;
+                _currentPageData.TwinkleParams.ColorHex = currentParams.ColorHex;
                 break;
             case "ShootingStar":
-                _currentPageData.ShootingStarParams.Brightness = colorElements.Brightness;
-                _currentPageData.ShootingStarParams.Speed = colorElements.Speed;
-                _currentPageData.ShootingStarParams.ColorHex = colorElements.ColorHex;
+                _currentPageData.ShootingStarParams.Brightness = currentParams.Brightness;
+                _currentPageData.ShootingStarParams.Speed = currentParams.Speed;
+                _currentPageData.ShootingStarParams.ColorHex = currentParams.ColorHex;
                 break;
             case "Rainbow":
-                _currentPageData.RainbowParams.Brightness = colorElements.Brightness;
-                _currentPageData.RainbowParams.Speed = colorElements.Speed;
-                _currentPageData.RainbowParams.ColorHex = colorElements.ColorHex;
+                _currentPageData.RainbowParams.Brightness = currentParams.Brightness;
+                _currentPageData.RainbowParams.Speed = currentParams.Speed;
+                _currentPageData.RainbowParams.ColorHex = currentParams.ColorHex;
                 break;
             case "Pulsation":
-                _currentPageData.FlashParams.Brightness = colorElements.Brightness;
-                _currentPageData.FlashParams.Speed = colorElements.Speed;
-                _currentPageData.FlashParams.ColorHex = colorElements.ColorHex;
+                _currentPageData.FlashParams.Brightness = currentParams.Brightness;
+                _currentPageData.FlashParams.Speed = currentParams.Speed;
+                _currentPageData.FlashParams.ColorHex = currentParams.ColorHex;
                 break;
             case "Aurora":
-                _currentPageData.WaveParams.Brightness = colorElements.Brightness;
-                _currentPageData.WaveParams.Speed = colorElements.Speed;
-                _currentPageData.WaveParams.ColorHex = colorElements.ColorHex;
+                _currentPageData.WaveParams.Brightness = currentParams.Brightness;
+                _currentPageData.WaveParams.Speed = currentParams.Speed;
+                _currentPageData.WaveParams.ColorHex = currentParams.ColorHex;
                 break;
             case "OffArgb":
-                _currentPageData.OffParams.Brightness = colorElements.Brightness;
-                _currentPageData.OffParams.Speed = colorElements.Speed;
-                _currentPageData.OffParams.ColorHex = colorElements.ColorHex;
+                _currentPageData.OffParams.Brightness = currentParams.Brightness;
+                _currentPageData.OffParams.Speed = currentParams.Speed;
+                _currentPageData.OffParams.ColorHex = currentParams.ColorHex;
                 break;
             case "Memory":
-                _currentPageData.MemoryParams.Brightness = colorElements.Brightness;
-                _currentPageData.MemoryParams.Speed = colorElements.Speed;
-                _currentPageData.MemoryParams.ColorHex = colorElements.ColorHex;
+                _currentPageData.MemoryParams.Brightness = currentParams.Brightness;
+                _currentPageData.MemoryParams.Speed = currentParams.Speed;
+                _currentPageData.MemoryParams.ColorHex = currentParams.ColorHex;
                 break;
         }
 
         // 有任意设备选中时，保存当前参数到LightingModeConfig
         if (InterfaceOptions?.Any(i => i.IsChecked) == true)
         {
-            lightingModeConfig.SelectedBrightness = colorElements.Brightness;
-            lightingModeConfig.SelectedSpeed = colorElements.Speed;
+            lightingModeConfig.SelectedBrightness = currentParams.Brightness;
+            lightingModeConfig.SelectedSpeed = currentParams.Speed;
             lightingModeConfig.SelectedColorR = _selectedColor.R;
             lightingModeConfig.SelectedColorG = _selectedColor.G;
             lightingModeConfig.SelectedColorB = _selectedColor.B;
         }
 
-        LogService.Debug($"保存当前模式参数: 亮度={colorElements.Brightness}, 速度={colorElements.Speed}, 颜色={currentColor}");
+        LogService.Debug($"保存当前模式参数: 亮度={currentParams.Brightness}, 速度={currentParams.Speed}, 颜色={currentColor}");
     }
 
     /// <summary>
