@@ -425,9 +425,9 @@ public partial class LightAdjustmentViewModel : BindableBase
 
                         LogService.Debug($"UI状态刷新完成，当前模式: {pageData.SelectedEffectName}");
                     }
-                    catch (Exception combinedEx)
+                    catch (Exception ex)
                     {
-                        LogService.Error($"UI刷新失败: {combinedEx.Message}");
+                        LogService.Error($"UI刷新失败: {ex.Message}");
                     }
                 }), DispatcherPriority.Loaded);
 
