@@ -63,8 +63,7 @@ public partial class LightAdjustmentViewModel : BindableBase
             return "";
 
         // 如果是中文环境，将中文显示名映射为英文模式名
-        var currentCulture = CultureInfo.CurrentUICulture;
-        if (currentCulture.Name.StartsWith("zh"))
+        if (CultureInfo.CurrentUICulture.Name.StartsWith("zh"))
         {
             return MapChineseToModeName(displayName);
         }

@@ -428,8 +428,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
 
                 if (!_deviceConfigurations.ContainsKey(deviceName))
                 {
-                    var config = DeviceLightingConfig.Load(configPath);
-                    _deviceConfigurations[deviceName] = config;
+                    _deviceConfigurations[deviceName] = DeviceLightingConfig.Load(configPath);
                 }
 
                 var deviceConfig = _deviceConfigurations[deviceName];
