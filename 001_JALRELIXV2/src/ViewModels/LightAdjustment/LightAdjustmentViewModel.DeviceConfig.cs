@@ -562,7 +562,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
 
         /// <summary>
         /// 保存内存设备模式配置
-        /// 核心功能2: 保存软件记忆设置
+        /// 保存软件记忆设置
         /// </summary>
         /// <param name="deviceId">设备ID</param>
         /// <param name="modeConfig">模式配置</param>
@@ -588,7 +588,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
 
         /// <summary>
         /// 保存到软记忆配置
-        /// 核心功能2: 保存软件记忆设置
+        /// 保存软件记忆设置
         /// </summary>
         /// <param name="deviceId">设备ID</param>
         /// <param name="modeConfig">模式配置</param>

@@ -332,7 +332,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             }
             else if (IsX870AMotherboard)
             {
-                // NEW ARCHITECTURE: 使用X870A设备配置
+                // 使用X870A设备配置
                 LoadX870ADeviceConfig();
                 interfaceItems = new List<InterfaceItem>();
 

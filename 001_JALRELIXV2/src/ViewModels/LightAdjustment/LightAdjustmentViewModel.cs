@@ -491,7 +491,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             // 【关键】订阅属性变更
             SubscribeToEvents();
 
-            // 【调整】先加载配置，LightingItem会被正确设置
+            // 先加载配置，LightingItem会被正确设置
             LoadInitialConfiguration();
 
             _ = Task.Run(async () =>
