@@ -428,8 +428,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
 
                 if (!_deviceConfigurations.ContainsKey(deviceName))
                 {
-                    var config = DeviceLightingConfig.Load(configPath);
-                    _deviceConfigurations[deviceName] = config;
+                    _deviceConfigurations[deviceName] = DeviceLightingConfig.Load(configPath);
                 }
 
                 var deviceConfig = _deviceConfigurations[deviceName];
@@ -563,7 +562,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
 
         /// <summary>
         /// 保存内存设备模式配置
-        /// 核心功能2: 保存软件记忆设置
+        /// 保存软件记忆设置
         /// </summary>
         /// <param name="deviceId">设备ID</param>
         /// <param name="modeConfig">模式配置</param>
@@ -589,7 +588,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
 
         /// <summary>
         /// 保存到软记忆配置
-        /// 核心功能2: 保存软件记忆设置
+        /// 保存软件记忆设置
         /// </summary>
         /// <param name="deviceId">设备ID</param>
         /// <param name="modeConfig">模式配置</param>
