@@ -29,7 +29,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
         /// 软记忆内存处理（直接从传入的内存列表，不使用MemoryOptions）
         /// </summary>
         /// <param name="memoryList">传入的内存列表</param>
-        private void HandleSoremMemory(List<MemoryItem> memoryList)
+        private void HandleMemorySoftMemory(List<MemoryItem> memoryList)
         {
             LogService.Debug($"接收到内存列表，直接处理 {memoryList.Count} 个内存设备");
             
