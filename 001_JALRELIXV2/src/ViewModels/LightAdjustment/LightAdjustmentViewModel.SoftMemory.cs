@@ -220,7 +220,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                 SaveMemoryItemToConfig(memory);
                 
                 // 检查并恢复内存设备配置
-                var memoryNode = _soremMemoryNode.FirstOrDefault(m => m.Name == memory.Name);
+                var memoryNode = _softMemoryNode.FirstOrDefault(m => m.Name == memory.Name);
 
                 if (memoryNode != null)
                 {
