@@ -15,7 +15,6 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
     {
         private async Task HandleEffectSelection()
         {
-            int millisecondsDelay;
             try
             {
                 switch (selectedItem.EffectKey)
@@ -27,12 +26,10 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                         // 设置彩虹速度
                         uint rainbowSpeedPercent = (uint)ConvertSpeedLevelToPercentage(SelectedSpeed, 1);
                         await _lightingController.SetRainbowSpeedAsync((byte)rainbowSpeedPercent).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // 设置彩虹亮度
                         await _lightingController.SetBrightnessAsync(ConvertBrightnessToRegisterValue(SelectedBrightness)).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         
                         // 启动彩虹模式
                         await _lightingController.EnableRainbowModeAsync().ConfigureAwait(false);
@@ -51,12 +48,10 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                         // 设置Serial速度
                         uint serialSpeedPercent = (uint)ConvertSpeedLevelToPercentage(SelectedSpeed, 2);
                         await _lightingController.SetSerialSpeedAsync((byte)serialSpeedPercent).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // 设置Serial亮度
                         await _lightingController.SetBrightnessAsync(ConvertBrightnessToRegisterValue(SelectedBrightness)).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // Serial模式
                         await _lightingController.EnableSerialModeAsync().ConfigureAwait(false);
                         break;
@@ -68,17 +63,14 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                         LogService.Debug($"HandleEffectSelection: Breath模式设置颜色 - RGB({breathColor.R},{breathColor.G},{breathColor.B})");
                         await _lightingController.UpdateColorForEffectModeAsync(breathColor.R, breathColor.G, breathColor.B, 3).ConfigureAwait(false);
                         
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // 设置Breath速度
                         uint breathSpeedPercent = (uint)ConvertSpeedLevelToPercentage(SelectedSpeed, 3);
                         await _lightingController.SetBreathSpeedAsync((byte)breathSpeedPercent).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // 设置Breath亮度
                         await _lightingController.SetBrightnessAsync(ConvertBrightnessToRegisterValue(SelectedBrightness)).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // Breath模式
                         await _lightingController.EnableBreathModeAsync().ConfigureAwait(false);
                         break;
@@ -90,17 +82,14 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                         LogService.Debug($"HandleEffectSelection: Twink模式设置颜色 - RGB({twinkColor.R},{twinkColor.G},{twinkColor.B})");
                         await _lightingController.UpdateColorForEffectModeAsync(twinkColor.R, twinkColor.G, twinkColor.B, 4).ConfigureAwait(false);
                         
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // 设置Twink速度
                         uint twinkSpeedPercent = (uint)ConvertSpeedLevelToPercentage(SelectedSpeed, 4);
                         await _lightingController.SetTwinkSpeedAsync((byte)twinkSpeedPercent).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // 设置Twink亮度
                         await _lightingController.SetBrightnessAsync(ConvertBrightnessToRegisterValue(SelectedBrightness)).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // Twink模式
                         await _lightingController.EnableTwinkModeAsync().ConfigureAwait(false);             
                         break;
@@ -111,12 +100,10 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                         // 设置ShootingStar速度
                         uint shootingStarSpeedPercent = (uint)ConvertSpeedLevelToPercentage(SelectedSpeed, 5);
                         await _lightingController.SetShootingStarSpeedAsync((byte)shootingStarSpeedPercent).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // 设置ShootingStar亮度
                         await _lightingController.SetBrightnessAsync(ConvertBrightnessToRegisterValue(SelectedBrightness)).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // ShootingStar模式
                         await _lightingController.EnableShootingStarModeAsync().ConfigureAwait(false); 
                         break;
@@ -128,17 +115,14 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                         LogService.Debug($"HandleEffectSelection: Pulsation模式设置颜色 - RGB({pulsationColor.R},{pulsationColor.G},{pulsationColor.B})");
                         await _lightingController.UpdateColorForEffectModeAsync(pulsationColor.R, pulsationColor.G, pulsationColor.B, 6).ConfigureAwait(false);
                         
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // 设置Pulsation速度
                         uint pulsationSpeedPercent = (uint)ConvertSpeedLevelToPercentage(SelectedSpeed, 6);
                         await _lightingController.SetPulsationSpeedAsync((byte)pulsationSpeedPercent).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // 设置Pulsation亮度
                         await _lightingController.SetBrightnessAsync(ConvertBrightnessToRegisterValue(SelectedBrightness)).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // Pulsation模式
                         await _lightingController.EnablePulsationModeAsync().ConfigureAwait(false);
                         break;
@@ -150,17 +134,14 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                         LogService.Debug($"HandleEffectSelection: Aurora模式设置颜色 - RGB({auroraColor.R},{auroraColor.G},{auroraColor.B})");
                         await _lightingController.UpdateColorForEffectModeAsync(auroraColor.R, auroraColor.G, auroraColor.B, 7).ConfigureAwait(false);
                         
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // 设置Aurora速度
                         uint auroraSpeedPercent = (uint)ConvertSpeedLevelToPercentage(SelectedSpeed, 7);
                         await _lightingController.SetAuroraSpeedAsync((byte)auroraSpeedPercent).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // 设置Aurora亮度
                         await _lightingController.SetBrightnessAsync(ConvertBrightnessToRegisterValue(SelectedBrightness)).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // Aurora模式
                         await _lightingController.EnableAuroraModeAsync().ConfigureAwait(false);
                         break;
@@ -177,12 +158,10 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                             selectedColor.B
                         ).ConfigureAwait(false);
   
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // 设置SingleColor亮度
                         await _lightingController.SetBrightnessAsync(ConvertBrightnessToRegisterValue(SelectedBrightness)).ConfigureAwait(false);
-                        millisecondsDelay = 10;
-                        await System.Threading.Tasks.Task.Delay(millisecondsDelay).ConfigureAwait(false);
+                        await System.Threading.Tasks.Task.Delay(10).ConfigureAwait(false);
                         // 单色模式
                         await _lightingController.EnableSingleColorModeAsync().ConfigureAwait(false);
                         
