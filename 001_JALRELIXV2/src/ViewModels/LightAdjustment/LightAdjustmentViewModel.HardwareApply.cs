@@ -25,13 +25,13 @@ public partial class LightAdjustmentViewModel : BindableBase
             LogService.Debug("应用关闭模式到所有设备");
 
             // 确定关闭方式
-            bool isAllAllSelected = IsMainboardSelectAll && IsMemorySelectAll && IsGraphicsSelectAll;
-            bool isMainboardMemoryOnly = IsMainboardSelectAll && IsMemorySelectAll && !isAllAllSelected;
-            bool isMainboardGraphicsOnly = IsMainboardSelectAll && IsGraphicsSelectAll && !isAllAllSelected;
-            bool isMemoryGraphicsOnly = IsMemorySelectAll && IsGraphicsSelectAll && !isAllAllSelected;
+            bool isAllSelected = IsMainboardSelectAll && IsMemorySelectAll && IsGraphicsSelectAll;
+            bool isMainboardMemoryOnly = IsMainboardSelectAll && IsMemorySelectAll && !isAllSelected;
+            bool isMainboardGraphicsOnly = IsMainboardSelectAll && IsGraphicsSelectAll && !isAllSelected;
+            bool isMemoryGraphicsOnly = IsMemorySelectAll && IsGraphicsSelectAll && !isAllSelected;
 
             // 关闭选中的设备（并发执行）
-            if (isAllAllSelected)
+            if (isAllSelected)
             {
                 Task.Run(async () =>
                 {
