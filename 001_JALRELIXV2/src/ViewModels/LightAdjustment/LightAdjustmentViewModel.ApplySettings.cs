@@ -212,11 +212,11 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             {
                 // 检查是否有至少两个设备组全选
                 bool isAllDevices = IsMainboardSelectAll && IsMemorySelectAll && IsGraphicsSelectAll;
-                bool isAllCombo1 = IsMainboardSelectAll && IsMemorySelectAll;
-                bool isAllCombo2 = IsMainboardSelectAll && IsGraphicsSelectAll;
-                bool isAllCombo3 = IsMemorySelectAll && IsGraphicsSelectAll;
+                bool isMainboardMemoryCombo = IsMainboardSelectAll && IsMemorySelectAll;
+                bool isMainboardGraphicsCombo = IsMainboardSelectAll && IsGraphicsSelectAll;
+                bool isMemoryGraphicsCombo = IsMemorySelectAll && IsGraphicsSelectAll;
 
-                bool isTotalOrAllDevices = isAllDevices || isAllCombo1 || isAllCombo2 || isAllCombo3;
+                bool isTotalOrAllDevices = isAllDevices || isMainboardMemoryCombo || isMainboardGraphicsCombo || isMemoryGraphicsCombo;
                 if (isTotalOrAllDevices)
                 {
                     LogService.Debug("检测到全选所有设备，应用总设备配置到所有设备");
