@@ -35,11 +35,11 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                 LogService.Debug("应用单色模式到主板设备");
 
                 // 获取选中的主板设备（接口项）
-                var checkedGroup1Items = InterfaceOptions?.Where(item => item.IsChecked).ToList();
+                var checkedInterfaces = InterfaceOptions?.Where(item => item.IsChecked).ToList();
 
-                if (checkedGroup1Items != null && checkedGroup1Items.Count > 0)
+                if (checkedInterfaces != null && checkedInterfaces.Count > 0)
                 {
-                    foreach (var deviceItem in checkedGroup1Items)
+                    foreach (var deviceItem in checkedInterfaces)
                     {
                         try
                         {
@@ -76,7 +76,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                         try
                         {
                             LogService.Debug("开始X870主板神光同步处理");
-                            var checkedX870DeviceNames = checkedGroup1Items.Select(d => d.Name).ToList();
+                            var checkedX870DeviceNames = checkedInterfaces.Select(d => d.Name).ToList();
                             var syncSuccess = await _lightingController.ApplyX870ESyncAsync(checkedX870DeviceNames);
                             LogService.Debug($"X870神光同步结果: {(syncSuccess ? "成功" : "失败")}");
                         }
@@ -102,11 +102,11 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             {
                 LogService.Debug("批量应用单色模式到内存设备");
 
-                var checkedGroup2Items = MemoryOptions?.Where(m => m.IsChecked).ToList();
-                if (checkedGroup2Items != null && checkedGroup2Items.Count > 0)
+                var checkedMemoryDevices = MemoryOptions?.Where(m => m.IsChecked).ToList();
+                if (checkedMemoryDevices != null && checkedMemoryDevices.Count > 0)
                 {
                     // 构建批量设置参数
-                    var deviceParams = checkedGroup2Items
+                    var deviceParams = checkedMemoryDevices
                         .Select(m => new EneLedService.DeviceEffectParam
                         {
                             DeviceIndex = m.DeviceId,
@@ -136,8 +136,8 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
             {
                 LogService.Debug("应用单色模式到显卡设备");
 
-                var checkedGroup3Items = GraphicsOptions?.Where(g => g.IsChecked).ToList();
-                if (checkedGroup3Items != null && checkedGroup3Items.Count > 0)
+                var checkedGraphics = GraphicsOptions?.Where(g => g.IsChecked).ToList();
+                if (checkedGraphics != null && checkedGraphics.Count > 0)
                 {
                     // 初始化显卡I2C服务
                     using var graphicsI2cService = new GraphicsI2cService();
@@ -147,7 +147,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                     }
 
                     // 循环应用到所有选中的显卡设备
-                    foreach (var group3Item in checkedGroup3Items)
+                    foreach (var graphics in checkedGraphics)
                     {
                         try
                         {
@@ -164,11 +164,11 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                             await Task.Delay(10);
                             graphicsI2cService.WriteByte(0x1C, color.B);
 
-                            LogService.Debug($"显卡设备 {group3Item.Name} 单色模式应用成功");
+                            LogService.Debug($"显卡设备 {graphics.Name} 单色模式应用成功");
                         }
                         catch (Exception ex)
                         {
-                            LogService.Error($"显卡设备 {group3Item.Name} 应用失败: {ex.Message}");
+                            LogService.Error($"显卡设备 {graphics.Name} 应用失败: {ex.Message}");
                         }
                     }
                 }
