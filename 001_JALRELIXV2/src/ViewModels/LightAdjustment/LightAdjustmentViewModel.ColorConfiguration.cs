@@ -440,10 +440,10 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                     
                     // 使用现有的Utility.GetPointLocationBySolidColorBrush方法查找颜色在调色盘上的位置
                     var solidBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)r, (byte)g, (byte)b));
-                    var centerY = new System.Windows.Point(140, 140);
+                    var center = new System.Windows.Point(140, 140);
                     var thumbPointRadius = 140; // 调色盘半径
                     // 使用Utility.GetPointLocationBySolidColorBrush方法查找颜色在调色盘上的位置
-                    var calculatedPosition = Utility.GetPointLocationBySolidColorBrush(solidBrush, centerY, thumbPointRadius);
+                    var calculatedPosition = Utility.GetPointLocationBySolidColorBrush(solidBrush, center, thumbPointRadius);
                     
                     LogService.Debug($"LoadColorConfigurationInternal: 计算调色盘位置 - 颜色RGB({r},{g},{b}) -> 位置({calculatedPosition.X:F1},{calculatedPosition.Y:F1})");
                     
