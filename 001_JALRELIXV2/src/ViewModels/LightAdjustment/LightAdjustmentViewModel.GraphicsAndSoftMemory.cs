@@ -150,15 +150,15 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                             }
 
                             // 应用速度设置即时生效
-                            byte speedRegister = GetSpeedRegisterValue(selectedMode.EffectKey, graphics.ModeConfig.Speed);
+                            byte speedRegisterValue = GetSpeedRegisterValue(selectedMode.EffectKey, graphics.ModeConfig.Speed);
                             byte speedRegisterAddress = GetSpeedRegister(selectedMode.EffectKey);
                             
                             if (speedRegisterAddress != 0x00 && selectedMode.EffectKey != "OFF" && selectedMode.EffectKey != "Customize")
                             {
-                                bool speedResult = graphicsService.WriteByte(speedRegisterAddress, speedRegister);
+                                bool speedResult = graphicsService.WriteByte(speedRegisterAddress, speedRegisterValue);
                                 if (speedResult)
                                 {
-                                    LogService.Debug($"显卡设备 {graphics.Name} 速度设置成功: {graphics.ModeConfig.Speed} -> 0x{speedRegister:X2} (寄存器0x{speedRegisterAddress:X2})");
+                                    LogService.Debug($"显卡设备 {graphics.Name} 速度设置成功: {graphics.ModeConfig.Speed} -> 0x{speedRegisterValue:X2} (寄存器0x{speedRegisterAddress:X2})");
                                 }
                                 else
                                 {
