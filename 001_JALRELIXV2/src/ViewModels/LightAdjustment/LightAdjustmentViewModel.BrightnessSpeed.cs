@@ -695,8 +695,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                                     10 => 0,
                                     _ => 3,
                                 };
-                                byte value = (byte)target;
-                                await _lightingController.SetRainbowSpeedAsync(value).ConfigureAwait(false);
+                                await _lightingController.SetRainbowSpeedAsync((byte)target).ConfigureAwait(false);
                                 break;
                             }
                         case 2:
@@ -715,9 +714,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                                     10 => 0,
                                     _ => 2,
                                 };
-                                byte value = (byte)target;
-
-                                await _lightingController.SetSerialSpeedAsync(value).ConfigureAwait(false);
+                                await _lightingController.SetSerialSpeedAsync((byte)target).ConfigureAwait(false);
                                 break;
                             }
                         case 3:
@@ -736,9 +733,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                                     10 => 0,
                                     _ => 2,
                                 };
-                                byte value = (byte)target;
-
-                                await _lightingController.SetBreathSpeedAsync(value).ConfigureAwait(false);
+                                await _lightingController.SetBreathSpeedAsync((byte)target).ConfigureAwait(false);
                                 break;
                             }
                         case 4:
@@ -757,9 +752,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                                     10 => 0x0A,
                                     _ => 0x3C,
                                 };
-                                byte value = (byte)target;
-
-                                await _lightingController.SetTwinkSpeedAsync(value).ConfigureAwait(false);
+                                await _lightingController.SetTwinkSpeedAsync((byte)target).ConfigureAwait(false);
                                 break;
                             }
                         case 5:
@@ -778,9 +771,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                                     10 => 0,
                                     _ => 5,
                                 };
-                                byte value = (byte)target;
-
-                                await _lightingController.SetShootingStarSpeedAsync(value).ConfigureAwait(false);
+                                await _lightingController.SetShootingStarSpeedAsync((byte)target).ConfigureAwait(false);
                                 break;
                             }
                         case 6:
@@ -799,9 +790,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                                     10 => 0x0A,
                                     _ => 0x0A,
                                 };
-                                byte value = (byte)target;
-
-                                await _lightingController.SetPulsationSpeedAsync(value).ConfigureAwait(false);
+                                await _lightingController.SetPulsationSpeedAsync((byte)target).ConfigureAwait(false);
                                 break;
                             }
                         case 7:
@@ -820,9 +809,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                                     10 => 0x00,
                                     _ => 0x1E,
                                 };
-                                byte value = (byte)target;
-
-                                await _lightingController.SetAuroraSpeedAsync(value).ConfigureAwait(false);
+                                await _lightingController.SetAuroraSpeedAsync((byte)target).ConfigureAwait(false);
                                 break;
                             }
                     }
