@@ -463,8 +463,7 @@ namespace JALRELIX.V2.ViewModels.LightAdjustment
                 }
                 
                 // 同时更新SelectedColor属性
-                var selectedColor = System.Windows.Media.Color.FromRgb((byte)r, (byte)g, (byte)b);
-                _selectedColor = selectedColor;
+                _selectedColor = System.Windows.Media.Color.FromRgb((byte)r, (byte)g, (byte)b);
                 
                 LogService.Debug($"LoadColorConfigurationInternal: 更新SelectedColor属性 - RGB({r},{g},{b})");
 
